@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using LinqExpression = System.Linq.Expressions.Expression;
 using Microsoft.Samples.WindowsAzure.ServiceManagement;
 using PlatformManagement.Common.Actions;
-using PlatformManagement.Common.Performance;
 using PlatformManagement.Common.Platform;
 
 namespace PlatformManagement.AzureManagement

@@ -52,7 +52,7 @@ namespace SelbeLix.Azure
             }
             else if (typeof(T) == typeof(FailureDurationAggregateAssertResult))
             {
-                return tableReaderWriter.ReadTable<SimpleRestAssertResult>(assertId, lastKnownPartitionKey, lastProcessedResultTimestamp, toTimeStamp, count);
+                return tableReaderWriter.ReadTable<FailureDurationAggregateAssertResult>(assertId, lastKnownPartitionKey, lastProcessedResultTimestamp, toTimeStamp, count);
             }
             else if (typeof(T) == typeof(HostedServiceRoleInstanceHealthAssertResult))
             {

@@ -122,15 +122,16 @@ namespace PlatformManagement.AzureManagement.DatabaseManagement
         }
 
         /// <summary>
-        /// Only a WebException inner exception whose message contains "(400)" is translated, with
-        /// its body read as Error. Otherwise null is returned so the caller rethrows the original.
+        /// Only a 400 WebException, thrown or inner, is translated, with its body read as Error.
+        /// Otherwise null is returned so the caller rethrows the original.
         /// </summary>
         public static Exception TranslateException( Exception ex)
         {
-            if (ex.InnerException is WebException)
+            // Mono throws the WebException itself, its message reading "Status code 400(BadRequest)".
+            if ((ex as WebException ?? ex.InnerException) is WebException)
             {
-                var inner = (WebException)ex.InnerException;
-                if (inner.Message.Contains("(400)"))
+                var inner = (WebException)(ex as WebException ?? ex.InnerException);
+                if (inner.Message.Contains("(400)") || inner.Message.Contains(" 400("))
                 {
                     using (Stream stream = inner.Response.GetResponseStream())
                     {

@@ -6,6 +6,7 @@ using System.Net;
 using AzureManagement.Storage;
 using SelbeLix.Data;
 using TableSee;
+using TableEntity = SelbeLix.Azure.TableEntity;
 
 namespace PlatformManagement.AzureManagement.Storage
 {

@@ -1,0 +1,9 @@
+namespace PlatformManagement.Common.EventRecorder
+{
+    public enum EventResultHint
+    {
+        Unknown,
+        Success,
+        Fail
+    }
+}
