@@ -17,7 +17,7 @@ namespace SelbeLix.Tests
     public class ManagementFixture : IDisposable
     {
         public const string SubscriptionId = "11111111-1111-1111-1111-111111111111";
-        private readonly Process process;
+        private Process process;
 
         public ManagementFixture()
         {
@@ -30,7 +30,11 @@ namespace SelbeLix.Tests
             Run("openssl", "pkcs12 -export -legacy -passout pass: -inkey k.pem -in c.pem -out cert.pfx");
             Certificate = new X509Certificate2(Path.Combine(Work, "cert.pfx"), "");
             CertificateBase64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Work, "cert.pfx")));
+            StartServices();
+        }
 
+        protected virtual void StartServices()
+        {
             Address = "http://127.0.0.1:31102/";
             process = Start("python3", Path.Combine(Root, "stubs", "AzureManagement", "azure_management.py") + " " + ModelPath + " " + new Uri(Address).Port);
             WaitFor(Address);
@@ -39,7 +43,7 @@ namespace SelbeLix.Tests
         public string Root { get; private set; }
         public string Work { get; private set; }
         public string ModelPath { get; private set; }
-        public string Address { get; private set; }
+        public string Address { get; protected set; }
         public X509Certificate2 Certificate { get; private set; }
         public string CertificateBase64 { get; private set; }
 
@@ -76,7 +80,7 @@ namespace SelbeLix.Tests
             return started;
         }
 
-        private void Run(string file, string arguments)
+        protected void Run(string file, string arguments)
         {
             using (var p = Start(file, arguments))
             {
@@ -105,9 +109,9 @@ namespace SelbeLix.Tests
             throw new TimeoutException(address);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
-            if (!process.HasExited)
+            if (process != null && !process.HasExited)
                 process.Kill();
         }
     }

@@ -79,7 +79,7 @@ namespace SelbeLix.Tests
             try
             {
                 helper.Channel.GetDeploymentBySlot(Sub, "no-such-service", "Production");
-                Assert.True(false, "expected a CommunicationException");
+                Assert.Fail("expected a CommunicationException");
             }
             catch (System.ServiceModel.CommunicationException ce)
             {

@@ -58,6 +58,9 @@ namespace SelbeLix.Api
             {
                 throw new UnauthorizedAccessException(@"Access Denied - Username password didn't match");
             }
+
+            // The audit log names the request's user.
+            Context.User = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(requestUsername, "Basic"), new string[0]);
         }
     }
 }

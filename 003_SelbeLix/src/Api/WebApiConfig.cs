@@ -25,6 +25,12 @@ namespace SelbeLix.Api
                 new { controller = "Subscriptions" });
             config.Routes.MapHttpRoute("DefaultQuota", "services/selbelix/defaultquota",
                 new { controller = "Quota" });
+            config.Routes.MapHttpRoute("AdminSettings", "services/selbelix/settings",
+                new { controller = "AdminSettings" });
+            config.Routes.MapHttpRoute("Products", "services/selbelix/products",
+                new { controller = "Products" });
+            config.Routes.MapHttpRoute("FileServers", "services/selbelix/fileservers",
+                new { controller = "FileServers" });
             config.Routes.MapHttpRoute("FileShares", "{subscriptionId}/services/selbelix/fileshares",
                 new { controller = "FileShare" });
         }

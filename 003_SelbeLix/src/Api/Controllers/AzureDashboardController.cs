@@ -24,6 +24,7 @@ namespace SelbeLix.Api.Controllers
         static DateTime _allUpdated;
         static object allUpdateLock;
         static bool isUpdating;
+        static int _resetCount;
         #endregion
 
         #region Constructor
@@ -43,12 +44,12 @@ namespace SelbeLix.Api.Controllers
 
         #region Public Methods - Api
         /// <summary>
-        /// Only clears the timestamp; the next UpdateAll rebuilds into the existing object rather
-        /// than replacing it.
+        /// Only clears the timestamp, so the next UpdateAll rebuilds the snapshot.
         /// </summary>
         public static void ResetCache()
         {
             _allUpdated = DateTime.MinValue;
+            _resetCount++;
         }
 
         /// <summary>
@@ -262,15 +263,10 @@ namespace SelbeLix.Api.Controllers
                     if (_allUpdated == DateTime.MinValue ||
                         _allUpdated < DateTime.Now - TimeSpan.FromSeconds(180.00))
                     {
+                        // Each pass fills a fresh object, so totals and lists describe the
+                        // subscriptions as they are now.
                         var currentDashboardInfo = new AzureDashboardInfo();
-                        // On the first build, or after ResetCache, the live object is filled in
-                        // place instead of a fresh one, so readers see entries appear as each
-                        // subscription loads. Its totals are added to, not cleared, so counts keep
-                        // growing on every such pass.
-                        if (_allUpdated == DateTime.MinValue)
-                        {
-                            currentDashboardInfo = _dashboardInfo;
-                        }
+                        int resetCount = _resetCount;
 
                         foreach (AzureSubscription s in Store().GetAzureSubscriptions())
                         {
@@ -293,7 +289,8 @@ namespace SelbeLix.Api.Controllers
                             // attempt, not a successful load.
                             _lastUpdated[s.SubscriptionId] = DateTime.Now;
                         }
-                        _allUpdated = DateTime.Now;
+                        // A reset during the pass leaves the snapshot due for the next refresh.
+                        _allUpdated = resetCount == _resetCount ? DateTime.Now : DateTime.MinValue;
                         // Swapping the reference publishes the new snapshot in one step; readers
                         // holding the old lists keep a consistent view.
                         _dashboardInfo = currentDashboardInfo;
@@ -464,8 +461,6 @@ namespace SelbeLix.Api.Controllers
                     dashboardInfo.TotalCores += addedHs.TotalCores;
 
                     dashboardInfo.TotalVirtualMachines += addedHs.TotalInstances;
-                    // Role instances are appended without removing earlier ones, so an in-place
-                    // rebuild collects duplicates of instances already listed.
                     dashboardInfo.RoleInstances.AddRange(addedHs.RoleInstances);
                 }
                 catch (Exception ex)

@@ -39,14 +39,11 @@ namespace PlatformManagement.AzureManagement.DatabaseManagement
             // Passed to every ClientOperationContextScope so each call opens its own scope.
             isForceNewOperationsScope = isForce;
 
-            if (remoteAddress == null)
-            {
-                // Default endpoint of the database management service.
-                remoteAddress = new Uri("https://management.database.windows.net:8443/");
-            }
-
-            // endpointConfigurationName has to name an endpoint in the application configuration.
-            WebChannelFactory<ISqlServerManagement> factory = new WebChannelFactory<ISqlServerManagement>(endpointConfigurationName, remoteAddress);
+            // endpointConfigurationName has to name an endpoint in the application configuration;
+            // without a remoteAddress, the endpoint's own address is used.
+            WebChannelFactory<ISqlServerManagement> factory = remoteAddress == null
+                ? new WebChannelFactory<ISqlServerManagement>(endpointConfigurationName)
+                : new WebChannelFactory<ISqlServerManagement>(endpointConfigurationName, remoteAddress);
 
             if (cert != null)
             {

@@ -225,10 +225,18 @@ namespace SelbeLix.WAP.AzureConnect.Api
             WriteAuditLog(HttpContext.Current.User.Identity.Name, operationName, message, false, DateTime.UtcNow);
         }
 
+        /// <summary>
+        /// Appends one CSV line: time (UTC, ISO 8601), user, operation, Success or Failure, message
+        /// (its line breaks as spaces).
+        /// </summary>
         public static void WriteAuditLog(String userName, String operationName, String message, Boolean isSuccess, DateTime timeStamp)
         {
             lock (_logFileLock)
             {
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, auditLogFileName);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var fields = new[] { timeStamp.ToString("o"), userName, operationName, isSuccess ? "Success" : "Failure", message };
+                File.AppendAllText(path, String.Join(",", fields.Select(f => "\"" + (f ?? "").Replace("\"", "\"\"").Replace("\r", "").Replace("\n", " ") + "\"")) + Environment.NewLine);
             }
         }
 
@@ -236,7 +244,8 @@ namespace SelbeLix.WAP.AzureConnect.Api
         {
             lock (_logFileLock)
             {
-                return new String[] { };
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, auditLogFileName);
+                return File.Exists(path) ? File.ReadAllLines(path) : new String[] { };
             }
         }
     }
