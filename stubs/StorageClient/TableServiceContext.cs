@@ -11,6 +11,8 @@ namespace Microsoft.WindowsAzure.StorageClient
             : base(new Uri(baseAddress.TrimEnd('/')))
         {
             IgnoreMissingProperties = true;
+            // A key lookup of a missing entity gives no result rather than an exception.
+            IgnoreResourceNotFoundException = true;
             RetryPolicy = RetryPolicies.Retry(0, TimeSpan.Zero);
             SendingRequest += (sender, e) =>
             {

@@ -43,17 +43,17 @@ namespace TableSee
                 if (readingEntityDelegate != null)
                     context.ReadingEntity += readingEntityDelegate;
 
-                DataServiceQuery<T> query = context.CreateQuery<T>(tableName).AddQueryOption("$top", takeCount);
+                var options = new List<string> { "$top=" + takeCount };
                 if (!string.IsNullOrEmpty(filter))
-                    query = query.AddQueryOption("$filter", filter);
+                    options.Add("$filter=" + Uri.EscapeDataString(filter));
                 if (selectColumns != null && selectColumns.Length > 0)
-                    query = query.AddQueryOption("$select", string.Join(",", new[] { "PartitionKey", "RowKey" }.Union(selectColumns)));
+                    options.Add("$select=" + Uri.EscapeDataString(string.Join(",", new[] { "PartitionKey", "RowKey" }.Union(selectColumns))));
                 if (nextPartitionKey != null)
-                    query = query.AddQueryOption("NextPartitionKey", nextPartitionKey);
+                    options.Add("NextPartitionKey=" + Uri.EscapeDataString(nextPartitionKey));
                 if (nextRowKey != null)
-                    query = query.AddQueryOption("NextRowKey", nextRowKey);
+                    options.Add("NextRowKey=" + Uri.EscapeDataString(nextRowKey));
 
-                var response = (QueryOperationResponse<T>)query.Execute();
+                var response = (QueryOperationResponse<T>)context.Execute<T>(new Uri(context.BaseUri + "/" + tableName + "()?" + string.Join("&", options)));
                 foreach (T row in response.ToList())
                 {
                     yield return row;
