@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -11,7 +12,7 @@ namespace SelbeLix.Tests
 {
     /// <summary>
     /// Serves the API the README's way (003_SelbeLix/start-api.sh) on a copy of the model, with an
-    /// empty data store.
+    /// empty data store, and the admin portal stand-in with the extension (start-portal.sh).
     /// </summary>
     public class ApiFixture : ManagementFixture
     {
@@ -30,6 +31,26 @@ namespace SelbeLix.Tests
             foreach (var file in new[] { DataStorePath, Path.Combine(Path.GetDirectoryName(DataStorePath), "AuditLogs.csv") })
                 File.Delete(file);
             StartApi();
+            var portal = Start("env", "SELBELIX_PORTAL_RUN=" + PortalWork + " bash " + Path.Combine(Root, "stubs", "PortalHost", "start-portal.sh"));
+            portal.WaitForExit();
+            Assert.Equal(0, portal.ExitCode);
+        }
+
+        public string PortalWork
+        {
+            get { return Path.Combine(Work, "portal"); }
+        }
+
+        /// <summary>
+        /// A fresh admin API stand-in: no provider is registered.
+        /// </summary>
+        public void RestartAdminApi()
+        {
+            Run("bash", "-c \"kill $(head -1 " + Path.Combine(PortalWork, "pids") + ")\"");
+            Thread.Sleep(500);
+            var adminApi = Start("python3", Path.Combine(Root, "stubs", "AdminApi", "admin_api.py") + " 31005");
+            File.WriteAllText(Path.Combine(PortalWork, "pids"), adminApi.Id + "\n" + string.Join("\n", File.ReadAllLines(Path.Combine(PortalWork, "pids")).Skip(1)));
+            WaitFor("http://127.0.0.1:31005/");
         }
 
         public void StartApi()
@@ -53,6 +74,7 @@ namespace SelbeLix.Tests
         public override void Dispose()
         {
             StopApi();
+            Run("bash", "-c \"kill $(cat " + Path.Combine(PortalWork, "pids") + ")\"");
         }
 
         private class BasicAuthHandler : MessageProcessingHandler

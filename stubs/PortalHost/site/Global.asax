@@ -1,0 +1,1 @@
+<%@ Application Inherits="Microsoft.WindowsAzurePack.Samples.PortalApplication" Language="C#" %>
