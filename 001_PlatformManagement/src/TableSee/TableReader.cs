@@ -34,15 +34,15 @@ namespace TableSee
 
         public IEnumerator<T> GetEnumerator()
         {
+            TableServiceContext context = account.CreateCloudTableClient().GetDataServiceContext();
+            context.MergeOption = MergeOption.NoTracking;
+            context.ReadingEntity += (sender, e) => ((TableEntity)e.Entity).Data = e.Data;
+            if (readingEntityDelegate != null)
+                context.ReadingEntity += readingEntityDelegate;
+
             string nextPartitionKey = null, nextRowKey = null;
             do
             {
-                TableServiceContext context = account.CreateCloudTableClient().GetDataServiceContext();
-                context.MergeOption = MergeOption.NoTracking;
-                context.ReadingEntity += (sender, e) => ((TableEntity)e.Entity).Data = e.Data;
-                if (readingEntityDelegate != null)
-                    context.ReadingEntity += readingEntityDelegate;
-
                 var options = new List<string> { "$top=" + takeCount };
                 if (!string.IsNullOrEmpty(filter))
                     options.Add("$filter=" + Uri.EscapeDataString(filter));

@@ -125,9 +125,9 @@ namespace PlatformManagement.AzureManagement.DatabaseManagement
         public static Exception TranslateException( Exception ex)
         {
             // Mono throws the WebException itself, its message reading "Status code 400(BadRequest)".
-            if ((ex as WebException ?? ex.InnerException) is WebException)
+            var inner = ex as WebException ?? ex.InnerException as WebException;
+            if (inner != null)
             {
-                var inner = (WebException)(ex as WebException ?? ex.InnerException);
                 if (inner.Message.Contains("(400)") || inner.Message.Contains(" 400("))
                 {
                     using (Stream stream = inner.Response.GetResponseStream())

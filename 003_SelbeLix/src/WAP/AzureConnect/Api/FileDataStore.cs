@@ -214,6 +214,7 @@ namespace SelbeLix.WAP.AzureConnect.Api
 
 
         static Object _logFileLock = new Object();
+        static readonly String auditLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, auditLogFileName);
         public static void WriteSuccessAuditLog(string operationName, string message = "")
         {
             // Uses the request's identity, so these overloads need a current HttpContext.
@@ -233,10 +234,9 @@ namespace SelbeLix.WAP.AzureConnect.Api
         {
             lock (_logFileLock)
             {
-                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, auditLogFileName);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(auditLogPath));
                 var fields = new[] { timeStamp.ToString("o"), userName, operationName, isSuccess ? "Success" : "Failure", message };
-                File.AppendAllText(path, String.Join(",", fields.Select(f => "\"" + (f ?? "").Replace("\"", "\"\"").Replace("\r", "").Replace("\n", " ") + "\"")) + Environment.NewLine);
+                File.AppendAllText(auditLogPath, String.Join(",", fields.Select(f => "\"" + (f ?? "").Replace("\"", "\"\"").Replace("\r", "").Replace("\n", " ") + "\"")) + Environment.NewLine);
             }
         }
 
@@ -244,8 +244,7 @@ namespace SelbeLix.WAP.AzureConnect.Api
         {
             lock (_logFileLock)
             {
-                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, auditLogFileName);
-                return File.Exists(path) ? File.ReadAllLines(path) : new String[] { };
+                return File.Exists(auditLogPath) ? File.ReadAllLines(auditLogPath) : new String[] { };
             }
         }
     }
