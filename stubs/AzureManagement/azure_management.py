@@ -68,7 +68,6 @@ class Model:
         self.path = path
         with open(path) as f:
             self.data = json.load(f)
-        self.operations = {}
 
     def save(self):
         with open(self.path, "w") as f:
@@ -113,9 +112,6 @@ class Model:
         counter = {"reboot": "rebootCount", "reimage": "reimageCount"}[comp]
         i[counter] = i.get(counter, 0) + 1
         self.save()
-        op = str(uuid.uuid4())
-        self.operations[op] = "Succeeded"
-        return op
 
     def rdp(self, sid, service, deployment, instance):
         d = self.deployment(sid, service, deployment, False)
@@ -155,8 +151,8 @@ def handle(model, method, path, query, body):
     if rest[:2] == ["services", "hostedservices"] and method == "POST" and len(rest) == 7 and rest[5] == "roleinstances":
         comp = query.get("comp", [""])[0]
         if comp in ("reboot", "reimage"):
-            op = model.role_operation(sid, rest[2], rest[4], rest[3] == "deploymentslots", rest[6], comp)
-            return 202, xml, "", {"x-ms-request-id": op}
+            model.role_operation(sid, rest[2], rest[4], rest[3] == "deploymentslots", rest[6], comp)
+            return 202, xml, "", {"x-ms-request-id": str(uuid.uuid4())}
     if rest == ["services", "storageservices"] and method == "GET":
         return 200, xml, root("StorageServices", WAZ, [el("StorageService", children=[
             el("Url", a.get("url") or "https://%s.blob.core.windows.net/" % a["name"]), el("ServiceName", a["name"])])
@@ -167,12 +163,6 @@ def handle(model, method, path, query, body):
             el("Name", db["name"]), el("Type", "Microsoft.SqlAzure.Database"), el("State", db.get("state", "Normal")),
             el("Edition", db.get("edition", "Web")), el("MaxSizeGB", db.get("maxSizeGB", 1)),
             el("SizeMB", db.get("sizeMB", 0))]) for db in server.get("databases", [])]), {}
-    if rest[:1] == ["operations"] and len(rest) == 2 and method == "GET":
-        model.subscription(sid)
-        if rest[1] not in model.operations:
-            raise Reply(404, "ResourceNotFound", "The operation '%s' does not exist." % rest[1])
-        return 200, xml, root("Operation", WAZ, [el("ID", rest[1]), el("Status", model.operations[rest[1]]),
-                                                 el("HttpStatusCode", 200)]), {}
     if rest[:1] == ["servers"]:
         return handle_sql(model, method, sid, rest[1:], query, body)
     raise Reply(404, "ResourceNotFound", "No such resource: %s %s" % (method, path))

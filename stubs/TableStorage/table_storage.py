@@ -3,10 +3,11 @@
 
 A small AtomPub table service over plain http on 127.0.0.1, for one or more accounts: tables
 (create, list, delete), entities (insert, query with $filter/$top/$select, key lookup, MERGE, PUT,
-DELETE with If-Match) and continuation headers. Every request must carry a SharedKeyLite signature
-made with the account's key. Data lives in memory, or in a JSON file given with --data.
+DELETE with If-Match) and continuation headers. A $filter joins comparisons of properties with
+strings, numbers and datetimes by `and`, in parentheses or not. Every request must carry a
+SharedKeyLite signature made with the account's key. Data lives in memory.
 
-    python3 table_storage.py PORT ACCOUNT:BASE64KEY [ACCOUNT:BASE64KEY ...] [--data FILE] [--page N]
+    python3 table_storage.py PORT ACCOUNT:BASE64KEY [ACCOUNT:BASE64KEY ...] [--page N]
 
 A query returns at most N entities (default 1000) and continuation headers for the rest.
 """
@@ -14,7 +15,6 @@ import base64
 import datetime
 import hashlib
 import hmac
-import json
 import re
 import sys
 import threading
@@ -78,7 +78,7 @@ def untyped(value):
 
 
 # $filter: a small recursive-descent parser giving a predicate over an entity's properties
-TOKEN = re.compile(r"\s*(?:(\()|(\))|(datetime|guid|X|binary)'((?:[^']|'')*)'|'((?:[^']|'')*)'|"
+TOKEN = re.compile(r"\s*(?:(\()|(\))|(datetime)'((?:[^']|'')*)'|'((?:[^']|'')*)'|"
                    r"(-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?)[LdDfFmM]?|([A-Za-z_][A-Za-z0-9_]*))")
 
 
@@ -96,8 +96,7 @@ def tokenize(text):
         elif m.group(2):
             out.append((")", None))
         elif m.group(3):
-            kind, raw = m.group(3), m.group(4).replace("''", "'")
-            out.append(("lit", typed("Edm.DateTime", raw) if kind == "datetime" else ("Edm.Guid", raw)))
+            out.append(("lit", typed("Edm.DateTime", m.group(4).replace("''", "'"))))
         elif m.group(5) is not None:
             out.append(("lit", ("Edm.String", m.group(5).replace("''", "'"))))
         elif m.group(6):
@@ -107,7 +106,7 @@ def tokenize(text):
             word = m.group(7)
             if word in ("true", "false"):
                 out.append(("lit", ("Edm.Boolean", word == "true")))
-            elif word in ("and", "or", "not", "eq", "ne", "gt", "ge", "lt", "le"):
+            elif word in ("and", "eq", "ne", "gt", "ge", "lt", "le"):
                 out.append((word, None))
             else:
                 out.append(("name", word))
@@ -117,7 +116,7 @@ def tokenize(text):
 class Filter:
     def __init__(self, text):
         self.tokens, self.i = tokenize(text), 0
-        self.expr = self.parse_or()
+        self.expr = self.parse_and()
         if self.i != len(self.tokens):
             raise Fail(400, "InvalidInput", "Bad $filter: " + text)
 
@@ -128,30 +127,18 @@ class Filter:
         self.i += 1
         return self.tokens[self.i - 1]
 
-    def parse_or(self):
-        left = self.parse_and()
-        while self.peek() == "or":
-            self.take()
-            right, l = self.parse_and(), left
-            left = lambda e, l=l, r=right: l(e) or r(e)
-        return left
-
     def parse_and(self):
-        left = self.parse_not()
+        left = self.parse_term()
         while self.peek() == "and":
             self.take()
-            right, l = self.parse_not(), left
+            right, l = self.parse_term(), left
             left = lambda e, l=l, r=right: l(e) and r(e)
         return left
 
-    def parse_not(self):
-        if self.peek() == "not":
-            self.take()
-            inner = self.parse_not()
-            return lambda e: not inner(e)
+    def parse_term(self):
         if self.peek() == "(":
             self.take()
-            inner = self.parse_or()
+            inner = self.parse_and()
             if self.take()[0] != ")":
                 raise Fail(400, "InvalidInput", "Unbalanced parentheses in $filter")
             return inner
@@ -179,33 +166,15 @@ def compare(a, op, b):
         return op == "ne" and (a is None) != (b is None)
     x, y = a[1], b[1]
     numeric = ("Edm.Int32", "Edm.Int64", "Edm.Double")
-    if (a[0] in numeric) != (b[0] in numeric) or (a[0] not in numeric and a[0] != b[0] and "Edm.Guid" not in (a[0], b[0])):
+    if (a[0] in numeric) != (b[0] in numeric) or (a[0] not in numeric and a[0] != b[0]):
         return op == "ne"
-    if a[0] == "Edm.Guid" or b[0] == "Edm.Guid":
-        x, y = str(x).lower(), str(y).lower()
     return {"eq": x == y, "ne": x != y, "gt": x > y, "ge": x >= y, "lt": x < y, "le": x <= y}[op]
 
 
 class Store:
-    def __init__(self, accounts, path):
-        self.accounts, self.path = accounts, path
+    def __init__(self, accounts):
+        self.accounts = accounts
         self.tables = {}  # (account, table) -> {(pk, rk): {name: (edm, value)}}
-        self.etag_seq = 0
-        if path:
-            try:
-                with open(path) as f:
-                    for key, rows in json.load(f).items():
-                        account, table = key.split("/", 1)
-                        self.tables[(account, table)] = {
-                            (r["PartitionKey"][1], r["RowKey"][1]): {n: typed(t, v) for n, (t, v) in r.items()} for r in rows}
-            except FileNotFoundError:
-                pass
-
-    def save(self):
-        if self.path:
-            with open(self.path, "w") as f:
-                json.dump({a + "/" + t: [{n: [v[0], untyped(v)] for n, v in e.items()} for e in rows.values()]
-                           for (a, t), rows in self.tables.items()}, f)
 
     def table(self, account, name):
         if (account, name) not in self.tables:
@@ -281,13 +250,11 @@ def handle(store, method, raw_path, query, headers, body, host):
             if (account, name) in store.tables:
                 raise Fail(409, "TableAlreadyExists", "The table specified already exists.")
             store.tables[(account, name)] = {}
-            store.save()
             return 201, atom, single(base, '<entry ><id>%s/Tables(\'%s\')</id><content type="application/xml"><m:properties><d:TableName>%s</d:TableName></m:properties></content></entry>' % (base, name, name)), {"Location": "%s/Tables('%s')" % (base, name)}
         if method == "DELETE":
             name = re.match(r"^Tables\('([^']*)'\)$", resource).group(1)
             store.table(account, name)
             del store.tables[(account, name)]
-            store.save()
             return 204, None, "", {}
 
     m = KEY.match(resource)
@@ -306,7 +273,6 @@ def handle(store, method, raw_path, query, headers, body, host):
             raise Fail(412, "UpdateConditionNotSatisfied", "The update condition specified in the request was not satisfied.")
         if method == "DELETE":
             del rows[(pk, rk)]
-            store.save()
             return 204, None, "", {}
         if method in ("MERGE", "PUT"):
             props = read_properties(body)
@@ -315,7 +281,6 @@ def handle(store, method, raw_path, query, headers, body, host):
             new["PartitionKey"], new["RowKey"] = ("Edm.String", pk), ("Edm.String", rk)
             new["Timestamp"] = ("Edm.DateTime", datetime.datetime.utcnow())
             rows[(pk, rk)] = new
-            store.save()
             return 204, None, "", {"ETag": etag(new)}
 
     table = resource[:-2] if resource.endswith("()") else resource
@@ -331,7 +296,6 @@ def handle(store, method, raw_path, query, headers, body, host):
             raise Fail(409, "EntityAlreadyExists", "The specified entity already exists.")
         props["Timestamp"] = ("Edm.DateTime", datetime.datetime.utcnow())
         rows[(pk, rk)] = props
-        store.save()
         entry = entry_xml(base, account, table, props)
         return 201, atom, single(base, entry), {"ETag": etag(props), "Location": "%s/%s(PartitionKey='%s',RowKey='%s')" % (base, table, pk, rk)}
     if method == "GET":
@@ -399,20 +363,15 @@ class Handler(BaseHTTPRequestHandler):
 def main():
     args = sys.argv[1:]
     global PAGE
-    data = None
-    if "--data" in args:
-        i = args.index("--data")
-        data = args[i + 1]
-        del args[i:i + 2]
     if "--page" in args:
         i = args.index("--page")
         PAGE = int(args[i + 1])
         del args[i:i + 2]
     if len(args) < 2:
-        sys.exit("usage: table_storage.py PORT ACCOUNT:BASE64KEY [...] [--data FILE] [--page N]")
+        sys.exit("usage: table_storage.py PORT ACCOUNT:BASE64KEY [...] [--page N]")
     accounts = dict(a.split(":", 1) for a in args[1:])
     server = ThreadingHTTPServer(("127.0.0.1", int(args[0])), Handler)
-    server.store = Store(accounts, data)
+    server.store = Store(accounts)
     print("table-storage: listening on http://127.0.0.1:%s/ for %s" % (args[0], ", ".join(accounts)), flush=True)
     server.serve_forever()
 

@@ -141,7 +141,6 @@ namespace SelbeLix.Tests
         {
             Register();
             fixture.Client().AddFileServerAsync(new FileServer { FileServerId = 77, FileServerName = "fs77" }).Wait();
-            fixture.Client().UpdateProductAsync(new Product { ProductId = 77 }).ContinueWith(t => { }).Wait();
             fixture.Client().AddProductAsync(new Product { ProductId = 78, ProductName = "Silver", ExpiryDate = new DateTime(2030, 1, 1) }).Wait();
             Assert.Contains(Data("FileServers"), f => (string)f["FileServerName"] == "fs77");
             Assert.Contains(Data("Products"), p => (string)p["ProductName"] == "Silver");

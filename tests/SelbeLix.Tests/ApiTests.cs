@@ -82,7 +82,7 @@ namespace SelbeLix.Tests
             string listed = client.httpClient.GetStringAsync(new Uri(ApiFixture.ApiAddress, SelbeLixClient.AzureSubscriptions)).Result;
             Assert.Contains("renamed", listed);
             Assert.DoesNotContain("CertBase64", listed);
-            Assert.DoesNotContain(Encoding.UTF8.GetBytes(A).Length.ToString() + A, Encoding.UTF8.GetString(File.ReadAllBytes(fixture.DataStorePath)));
+            Assert.DoesNotContain(A, Encoding.UTF8.GetString(File.ReadAllBytes(fixture.DataStorePath)));
             Assert.DoesNotContain("renamed", Encoding.UTF8.GetString(File.ReadAllBytes(fixture.DataStorePath)));
 
             fixture.StopApi();

@@ -9,10 +9,7 @@ namespace AzureManagement.Asserts
     {
         protected AssertExecutorBase(AssertBase assertData)
         {
-            AssertData = assertData;
         }
-
-        public AssertBase AssertData { get; private set; }
 
         public abstract AssertResult Assert(object state);
     }

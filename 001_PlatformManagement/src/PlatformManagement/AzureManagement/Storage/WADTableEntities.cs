@@ -45,11 +45,6 @@ namespace PlatformManagement.AzureManagement.Storage
     /// </summary>
     public class WADLogsTableEntity : WADTableEntity
     {
-        public int Level { get; set; }
-
-        public int EventId { get; set; }
-
-        public string Message { get; set; }
     }
 
     /// <summary>
@@ -57,8 +52,5 @@ namespace PlatformManagement.AzureManagement.Storage
     /// </summary>
     public class WADDiagnosticInfrastructureLogsTableEntity : WADTableEntity
     {
-        public int Level { get; set; }
-
-        public string Message { get; set; }
     }
 }

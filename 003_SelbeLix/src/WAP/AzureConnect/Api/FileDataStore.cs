@@ -234,7 +234,6 @@ namespace SelbeLix.WAP.AzureConnect.Api
         {
             lock (_logFileLock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(auditLogPath));
                 var fields = new[] { timeStamp.ToString("o"), userName, operationName, isSuccess ? "Success" : "Failure", message };
                 File.AppendAllText(auditLogPath, String.Join(",", fields.Select(f => "\"" + (f ?? "").Replace("\"", "\"\"").Replace("\r", "").Replace("\n", " ") + "\"")) + Environment.NewLine);
             }

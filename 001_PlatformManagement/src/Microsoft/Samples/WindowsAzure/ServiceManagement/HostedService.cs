@@ -22,9 +22,6 @@ namespace Microsoft.Samples.WindowsAzure.ServiceManagement
     [DataContract(Namespace = "http://schemas.microsoft.com/windowsazure")]
     public class HostedService : IExtensibleDataObject
     {
-        [DataMember(Order = 1, EmitDefaultValue = false)]
-        public Uri Url { get; set; }
-
         [DataMember(Order = 2, EmitDefaultValue = false)]
         public string ServiceName { get; set; }
 

@@ -15,9 +15,6 @@ namespace Microsoft.Samples.WindowsAzure.ServiceManagement
         [DataMember(Order = 2, EmitDefaultValue = false)]
         public string Status { get; set; }
 
-        [DataMember(Order = 3, EmitDefaultValue = false)]
-        public int HttpStatusCode { get; set; }
-
         [DataMember(Order = 4, EmitDefaultValue = false)]
         public ServiceManagementError Error { get; set; }
 
