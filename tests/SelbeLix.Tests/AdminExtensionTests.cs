@@ -151,8 +151,8 @@ namespace SelbeLix.Tests
                 Assert.Empty(Data("AzureSubscriptions"));
                 Assert.Empty(Data("DashboardSummary"));
                 Assert.Equal(0, (int)Data("Dashboard")["TotalCores"]);
-                Assert.Equal(JTokenType.Object, Data("Products").Type);
-                Assert.Equal(JTokenType.Object, Data("FileServers").Type);
+                Assert.Empty(Data("Products"));
+                Assert.Empty(Data("FileServers"));
             }
             finally
             {

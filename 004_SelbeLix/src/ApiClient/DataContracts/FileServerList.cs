@@ -5,7 +5,7 @@ namespace SelbeLix.ApiClient.DataContracts
     /// recognise the list.
     /// </summary>
     [System.Runtime.Serialization.CollectionDataContractAttribute(Name = "FileServers", ItemName = "FileServer", Namespace = "http://schemas.microsoft.com/windowsazure")]
-    public class FileServerList : object
+    public class FileServerList : System.Collections.Generic.List<FileServer>
     {
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;

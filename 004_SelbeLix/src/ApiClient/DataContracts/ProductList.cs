@@ -5,7 +5,7 @@ namespace SelbeLix.ApiClient.DataContracts
     /// recognise the list.
     /// </summary>
     [System.Runtime.Serialization.CollectionDataContractAttribute(Name = "Products", ItemName = "Product", Namespace = "http://schemas.microsoft.com/windowsazure")]
-    public class ProductList : object
+    public class ProductList : System.Collections.Generic.List<Product>
     {
         
         private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
