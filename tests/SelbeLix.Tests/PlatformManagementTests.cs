@@ -97,7 +97,9 @@ namespace SelbeLix.Tests
             string name = sql.CreateServer(Sub, new Server { AdministratorLogin = "admin1", AdministratorLoginPassword = "Pa55word!", Location = "East US" }).Name;
             Assert.Contains(sql.GetServers(Sub), s => s.Name == name && s.Location == "East US" && s.AdministratorLogin == "admin1");
 
-            sql.SetServerAdministratorPassword(Sub, name, new AdministratorLoginPassword { Password = "Other!Pa55" });
+            var password = new AdministratorLoginPassword { Password = "Other!Pa55" };
+            Assert.DoesNotContain("Other!Pa55", password.ToString());
+            sql.SetServerAdministratorPassword(Sub, name, password);
             Assert.Equal("Other!Pa55", (string)fixture.Model()["subscriptions"][Sub]["sqlServers"].Single(s => (string)s["name"] == name)["adminPassword"]);
 
             sql.SetServerFirewallRule(Sub, name, "office", new FirewallRule { StartIpAddress = "10.1.0.1", EndIpAddress = "10.1.0.9" });

@@ -98,16 +98,26 @@ namespace SelbeLix.Tests
             var writer = new TableReaderWriter();
             writer.Write(new FailureDurationAggregateAssertResult(assert) { Message = "duration", FailureCount = 3 });
             writer.Write(new GenericActionResult { PartitionKey = "a", RowKey = Guid.NewGuid().ToString("N"), SourceActionId = assert.Id, SourceActionAssertId = 9, Message = "action" });
+            writer.Write(new HostedServiceRoleInstanceHealthAssertResult(new HostedServiceRoleInstanceHealthAssert { Id = assert.Id }) { Message = "health" });
+            // The stand-in serves pages of 5 rows: seven results span two pages.
+            for (int i = 0; i < 6; i++)
+            {
+                writer.Write(new SimpleRestAssertResult(assert) { Message = "more" });
+                writer.Write(new GenericActionResult { PartitionKey = "a", RowKey = Guid.NewGuid().ToString("N"), SourceActionId = assert.Id, SourceActionAssertId = 10, Message = "more" });
+            }
             writer.SaveChanges();
             var to = DateTime.UtcNow.AddMinutes(1);
 
-            var simple = provider.Get<SimpleRestAssertResult>(assert.Id, null, from, to, 10).Single();
+            var simple = provider.Get<SimpleRestAssertResult>(assert.Id, null, from, to, 10).Single(r => r.Message == "simple");
             Assert.Equal(new[] { "simple", "agent", "region" }, new[] { simple.Message, simple.AgentId, simple.AgentRegionId });
             Assert.Equal("duration", provider.Get<FailureDurationAggregateAssertResult>(assert.Id, null, from, to, 10).OfType<FailureDurationAggregateAssertResult>().Single().Message);
+            Assert.Equal("health", provider.Get<HostedServiceRoleInstanceHealthAssertResult>(assert.Id, null, from, to, 10).Single().Message);
             Assert.Equal(3, provider.GetFDAAssertResults(assert.Id, null, from, to, 10).Single().FailureCount);
-            Assert.Single(provider.GetSimpleRestAssertResults(assert.Id, null, from, to, 10));
+            Assert.Equal(7, provider.GetSimpleRestAssertResults(assert.Id, null, from, to, 10).Count());
+            Assert.Equal(6, provider.GetSimpleRestAssertResults(assert.Id, null, from, to, 6).Count());
             Assert.Empty(provider.GetSimpleRestAssertResults(assert.Id, null, to, to.AddMinutes(1), 10));
             Assert.Equal("action", ((GenericActionResult)provider.GetActionResults<GenericActionResult>(assert.Id, 9, null, from, to, 10).Single()).Message);
+            Assert.Equal(7, provider.GetActionResults<GenericActionResult>(assert.Id, null, from, to, 10).Count());
             Assert.Empty(provider.GetActionResults<GenericActionResult>(assert.Id, 8, null, from, to, 10));
 
             Assert.Throws<NotSupportedException>(() => provider.Get<SqlAzureDbAssertResult>(assert.Id, null, from, to, 10));
@@ -133,6 +143,8 @@ namespace SelbeLix.Tests
 
             Assert.True(helper.TryDelete<Sample>(table, "p", "1"));
             Assert.False(helper.TryDelete<Sample>(table, "p", "1"));
+            Assert.False(helper.TryReplace(table, "p", "1", new Sample { PartitionKey = "p", RowKey = "1", Name = "uno" }));
+            Assert.False(helper.TryUpdate(table, "p", "1", new Sample { PartitionKey = "p", RowKey = "1", Name = "eins" }));
             Assert.True(helper.TryGet(table, "p", "1", out sample));
             Assert.Null(sample);
             Assert.True(helper.TryDeleteTable(table));

@@ -34,13 +34,17 @@ namespace AzureManagement.Asserts
             get
             {
                 // The check is repeated inside the lock, so concurrent callers build only one
-                // replacement channel when it is missing or not Opened.
+                // replacement channel when it is missing or not Opened; the old one is aborted.
                 if (_channel == null || ((IClientChannel)_channel).State != CommunicationState.Opened)
                 {
                     lock (channelUpdateLock)
                     {
                         if (_channel == null || ((IClientChannel)_channel).State != CommunicationState.Opened)
                         {
+                            if (_channel != null)
+                            {
+                                ((IClientChannel)_channel).Abort();
+                            }
                             _channel = ServiceManagementHelper.CreateServiceManagementChannel("WindowsAzureEndPoint", cert);
                         }
                     }
@@ -121,6 +125,10 @@ namespace AzureManagement.Asserts
                     }
 
                     // reset channel
+                    if (this._channel != null)
+                    {
+                        ((IClientChannel)this._channel).Abort();
+                    }
                     this._channel = null;
                 }
                 catch (Exception ex)

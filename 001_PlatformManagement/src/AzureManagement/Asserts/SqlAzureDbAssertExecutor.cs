@@ -194,12 +194,12 @@ namespace AzureManagement.Asserts
                     var dbUsedSizeInMb = (decimal)command.ExecuteScalar();
                     // Rounds half away from zero, so 10.5 MB becomes 11.
                     int usedMB = (int)Math.Round(dbUsedSizeInMb, MidpointRounding.AwayFromZero);
-                    // The byte size is cast to Int before dividing, so a maximum size at or above
-                    // 2 GB would overflow that cast on the server.
-                    var sql2 = "SELECT CAST(DATABASEPROPERTYEX (@dbName , 'MaxSizeInBytes' ) AS Int) / 1024 / 1024  AS [DBCapacityInMB]";
+                    // The byte size is cast to BigInt before dividing, so a maximum size of 2 GB or
+                    // more fits; the size in MB comes back as a BigInt.
+                    var sql2 = "SELECT CAST(DATABASEPROPERTYEX (@dbName , 'MaxSizeInBytes' ) AS BigInt) / 1024 / 1024  AS [DBCapacityInMB]";
                     var command2 = new SqlCommand(sql2, sqlCnxn);
                     command2.Parameters.AddWithValue("@dbName", sqlCnxn.Database);
-                    maxMB = (int)command2.ExecuteScalar();
+                    maxMB = (int)(long)command2.ExecuteScalar();
                     freeMB = maxMB - usedMB;
                     break;
                 }

@@ -29,19 +29,22 @@ namespace AzureManagement.Asserts
             // as the counter assert.
             var endTime = DateTime.UtcNow.Subtract(assert.DataDelay);
             var startTime = endTime.Subtract(assert.Duration);
-            result.QueryStartTimestamp = DateTime.UtcNow;
+            // ProcessAssert overwrites QueryStartTimestamp, so the query time is measured from
+            // this local.
+            var queryStartTime = DateTime.UtcNow;
+            result.QueryStartTimestamp = queryStartTime;
 
             try
             {
                 ProcessAssert(result, endTime, startTime);
                 result.QueryEndTimestamp = DateTime.UtcNow;
-                var ts = DateTime.UtcNow - result.QueryStartTimestamp;
+                var ts = DateTime.UtcNow - queryStartTime;
                 result.Message = "Query Time: " + ts + Environment.NewLine + result.Message;
             }
             catch (Exception ex)
             {
                 result.QueryEndTimestamp = DateTime.UtcNow;
-                var ts = DateTime.UtcNow - result.QueryStartTimestamp;
+                var ts = DateTime.UtcNow - queryStartTime;
                 result.IsSuccess = false;
                 result.Message = "Query Time: " + ts;
                 result.Message += Environment.NewLine + " Error querying logs: '" + ex.Message;

@@ -21,10 +21,14 @@ namespace SelbeLix.Api
         {
             get
             {
-                // A faulted or closed channel is replaced with a new one on the next access. This
-                // is why Retry reads Channel on each attempt and does not cache it.
+                // A faulted or closed channel is aborted and replaced with a new one on the next
+                // access. This is why Retry reads Channel on each attempt and does not cache it.
                 if (_channel == null || ((IClientChannel)_channel).State != CommunicationState.Opened)
                 {
+                    if (_channel != null)
+                    {
+                        ((IClientChannel)_channel).Abort();
+                    }
                     _channel = ServiceManagementHelper.CreateServiceManagementChannel("WindowsAzureEndPoint", certificate);
                 }
                 return _channel;
@@ -74,19 +78,21 @@ namespace SelbeLix.Api
             byte[] rdpContent = null;
             Retry(() =>
             {
-                var contentStream = Channel.DownloadRDPFile(subscriptionId, serviceName, deploymentName, roleInstanceName);
-                var reader = new BinaryReader(contentStream);
-                var bytes = new List<byte>();
-
-                // Reads one byte at a time until ReadByte returns -1 at end of stream.
-                int c = contentStream.ReadByte();
-                while (c > -1)
+                using (var contentStream = Channel.DownloadRDPFile(subscriptionId, serviceName, deploymentName, roleInstanceName))
+                using (var reader = new BinaryReader(contentStream))
                 {
-                    bytes.Add((byte)c);
-                    c = contentStream.ReadByte();
-                }
+                    var bytes = new List<byte>();
 
-                rdpContent = bytes.ToArray();               
+                    // Reads one byte at a time until ReadByte returns -1 at end of stream.
+                    int c = contentStream.ReadByte();
+                    while (c > -1)
+                    {
+                        bytes.Add((byte)c);
+                        c = contentStream.ReadByte();
+                    }
+
+                    rdpContent = bytes.ToArray();
+                }
             }, out m, true, true, 2);
             
             return rdpContent;
@@ -226,6 +232,10 @@ namespace SelbeLix.Api
                     }
                 }
                 catch (System.Runtime.Serialization.SerializationException)
+                {
+                    return false;
+                }
+                catch (XmlException)
                 {
                     return false;
                 }

@@ -37,49 +37,58 @@ namespace SelbeLix.Azure
         /// <summary>
         /// Returns at most count results for one assert whose Timestamp is after
         /// lastProcessedResultTimestamp and up to toTimeStamp. For example, 10:00 to 10:05 skips a
-        /// 10:00 entry and includes a 10:05 one.
+        /// 10:00 entry and includes a 10:05 one. A lastKnownPartitionKey starts the read at that
+        /// partition.
         /// </summary>
         public IEnumerable<T> ReadTable<T>(int assertId, string lastKnownPartitionKey, DateTime lastProcessedResultTimestamp, DateTime toTimeStamp, int count) where T : AssertResult
         {
-            ContinuationToken nextPageContinuationToken = null;
+            ContinuationToken nextPageContinuationToken = string.IsNullOrEmpty(lastKnownPartitionKey) ? null : new ContinuationToken { PartitionKey = lastKnownPartitionKey };
 
             // The table name is the entity class name, the same name Write stores under.
-            DataServiceQuery<T> query = context.CreateQuery<T>(typeof(T).Name).Where(s => s.AssertId == assertId && s.Timestamp > lastProcessedResultTimestamp && s.Timestamp <= toTimeStamp).Take(count) as DataServiceQuery<T>;
+            DataServiceQuery<T> firstPageQuery = context.CreateQuery<T>(typeof(T).Name).Where(s => s.AssertId == assertId && s.Timestamp > lastProcessedResultTimestamp && s.Timestamp <= toTimeStamp).Take(count) as DataServiceQuery<T>;
+            List<T> results = new List<T>();
 
-            if (nextPageContinuationToken != null)
+            // Pages are read until count entries are in hand or the service sends no continuation.
+            do
             {
-                query = query.AddQueryOption("NextPartitionKey", nextPageContinuationToken.PartitionKey);
-                if (nextPageContinuationToken.RowKey != null)
+                DataServiceQuery<T> query = firstPageQuery;
+                if (nextPageContinuationToken != null)
                 {
-                    query = query.AddQueryOption("NextRowKey", nextPageContinuationToken.RowKey);
+                    query = query.AddQueryOption("NextPartitionKey", nextPageContinuationToken.PartitionKey);
+                    if (nextPageContinuationToken.RowKey != null)
+                    {
+                        query = query.AddQueryOption("NextRowKey", nextPageContinuationToken.RowKey);
+                    }
+                }
+
+                IEnumerable<T> list = query.Execute();
+
+                // The executed query is a QueryOperationResponse, and its response headers carry the
+                // continuation keys.
+                QueryOperationResponse response = list as QueryOperationResponse;
+                results.AddRange(list);
+
+                // The service sends these headers when it stops before the last matching row, so the
+                // page can hold fewer than count entries.
+                if (response.Headers.ContainsKey("x-ms-continuation-NextPartitionKey"))
+                {
+                    nextPageContinuationToken = new ContinuationToken();
+
+                    nextPageContinuationToken.PartitionKey = response.Headers["x-ms-continuation-NextPartitionKey"];
+
+                    if (response.Headers.ContainsKey("x-ms-continuation-NextRowKey"))
+                    {
+                        nextPageContinuationToken.RowKey = response.Headers["x-ms-continuation-NextRowKey"];
+                    }
+                }
+                else
+                {
+                    nextPageContinuationToken = null;
                 }
             }
+            while (nextPageContinuationToken != null && results.Count < count);
 
-            IEnumerable<T> list = query.Execute();
-
-            // The executed query is a QueryOperationResponse, and its response headers carry the
-            // continuation keys.
-            QueryOperationResponse response = list as QueryOperationResponse;
-
-            // The service sends these headers when it stops before the last matching row, so the
-            // page can hold fewer than count entries.
-            if (response.Headers.ContainsKey("x-ms-continuation-NextPartitionKey"))
-            {
-                nextPageContinuationToken = new ContinuationToken();
-
-                nextPageContinuationToken.PartitionKey = response.Headers["x-ms-continuation-NextPartitionKey"];
-
-                if (response.Headers.ContainsKey("x-ms-continuation-NextRowKey"))
-                {
-                    nextPageContinuationToken.RowKey = response.Headers["x-ms-continuation-NextRowKey"];
-                }
-            }
-            else
-            {
-                nextPageContinuationToken = null;
-            }
-
-            return list;
+            return results.Take(count);
         }
 
         /// <summary>
@@ -91,7 +100,7 @@ namespace SelbeLix.Azure
 
             DataServiceQuery<T> query = context.CreateQuery<T>(typeof(T).Name).Where(s => s.SourceActionId == sourceActionId && s.Timestamp > lastProcessedResultTimestamp && s.Timestamp <= toTimeStamp).Take(count) as DataServiceQuery<T>;
             
-            return ReadTableEntities<T>(ref nextPageContinuationToken, ref query);
+            return ReadTableEntities<T>(ref nextPageContinuationToken, ref query, count);
         }
 
         /// <summary>
@@ -103,45 +112,54 @@ namespace SelbeLix.Azure
             
             DataServiceQuery<T> query = context.CreateQuery<T>(typeof(T).Name).Where(s => s.SourceActionId == sourceActionId && s.SourceActionAssertId == sourceActionAssertId && s.Timestamp > lastProcessedResultTimestamp && s.Timestamp <= toTimeStamp).Take(count) as DataServiceQuery<T>;
 
-            return ReadTableEntities<T>(ref nextPageContinuationToken, ref query);
+            return ReadTableEntities<T>(ref nextPageContinuationToken, ref query, count);
         }
 
         /// <summary>
-        /// Both arguments are by ref: the query is replaced by one that carries the paging options,
-        /// and the token is refreshed from the response.
+        /// Reads page after page until count entries are in hand or the service sends no
+        /// continuation. Both arguments are by ref: the query is replaced by the last page's, which
+        /// carries the paging options, and the token is refreshed from each response.
         /// </summary>
-        static IEnumerable<T> ReadTableEntities<T>(ref ContinuationToken nextPageContinuationToken, ref DataServiceQuery<T> query) where T : ActionResultBase
+        static IEnumerable<T> ReadTableEntities<T>(ref ContinuationToken nextPageContinuationToken, ref DataServiceQuery<T> query, int count) where T : ActionResultBase
         {
-            if (nextPageContinuationToken != null)
+            DataServiceQuery<T> firstPageQuery = query;
+            List<T> results = new List<T>();
+            do
             {
-                query = query.AddQueryOption("NextPartitionKey", nextPageContinuationToken.PartitionKey);
-                if (nextPageContinuationToken.RowKey != null)
+                query = firstPageQuery;
+                if (nextPageContinuationToken != null)
                 {
-                    query = query.AddQueryOption("NextRowKey", nextPageContinuationToken.RowKey);
+                    query = query.AddQueryOption("NextPartitionKey", nextPageContinuationToken.PartitionKey);
+                    if (nextPageContinuationToken.RowKey != null)
+                    {
+                        query = query.AddQueryOption("NextRowKey", nextPageContinuationToken.RowKey);
+                    }
+                }
+
+                IEnumerable<T> list = query.Execute();
+
+                QueryOperationResponse response = list as QueryOperationResponse;
+                results.AddRange(list);
+
+                if (response.Headers.ContainsKey("x-ms-continuation-NextPartitionKey"))
+                {
+                    nextPageContinuationToken = new ContinuationToken();
+
+                    nextPageContinuationToken.PartitionKey = response.Headers["x-ms-continuation-NextPartitionKey"];
+
+                    if (response.Headers.ContainsKey("x-ms-continuation-NextRowKey"))
+                    {
+                        nextPageContinuationToken.RowKey = response.Headers["x-ms-continuation-NextRowKey"];
+                    }
+                }
+                else
+                {
+                    nextPageContinuationToken = null;
                 }
             }
+            while (nextPageContinuationToken != null && results.Count < count);
 
-            IEnumerable<T> list = query.Execute();
-
-            QueryOperationResponse response = list as QueryOperationResponse;
-
-            if (response.Headers.ContainsKey("x-ms-continuation-NextPartitionKey"))
-            {
-                nextPageContinuationToken = new ContinuationToken();
-
-                nextPageContinuationToken.PartitionKey = response.Headers["x-ms-continuation-NextPartitionKey"];
-
-                if (response.Headers.ContainsKey("x-ms-continuation-NextRowKey"))
-                {
-                    nextPageContinuationToken.RowKey = response.Headers["x-ms-continuation-NextRowKey"];
-                }
-            }
-            else
-            {
-                nextPageContinuationToken = null;
-            }
-
-            return list;
+            return results.Take(count);
         }
 
         /// <summary>
@@ -151,10 +169,11 @@ namespace SelbeLix.Azure
         public void Write(object t)
         {
             string tableName = t.GetType().Name;
-            CreateTableIfNotExist(tableName);
 
             lock (tableSaveLock)
             {
+                // Checked under the lock, as DeleteTable clears the flag under it.
+                CreateTableIfNotExist(tableName);
                 context.AddObject(tableName, t);
 
                 // Flushes on the 100th pending entity, or once the last successful save is over 30
@@ -269,13 +288,16 @@ namespace SelbeLix.Azure
             // segments throws, and so does an unregistered type.
             string assemblyQualifiedName = entityName.Split(new char[]{'.'}, StringSplitOptions.RemoveEmptyEntries)[1];
 
-            // Built once and shared by all instances; only these three types resolve.
+            // Built once and shared by all instances; only these four types resolve. The map is
+            // filled before it is published, so a reader never sees it half built.
             if(resolveTypes == null)
             {
-                resolveTypes = new Dictionary<string,Type>();
-                resolveTypes.Add(typeof(SimpleRestAssertResult).Name, typeof(SimpleRestAssertResult));
-                resolveTypes.Add(typeof(FailureDurationAggregateAssertResult).Name, typeof(FailureDurationAggregateAssertResult));
-                resolveTypes.Add(typeof(GenericActionResult).Name, typeof(GenericActionResult));
+                var types = new Dictionary<string,Type>();
+                types.Add(typeof(SimpleRestAssertResult).Name, typeof(SimpleRestAssertResult));
+                types.Add(typeof(FailureDurationAggregateAssertResult).Name, typeof(FailureDurationAggregateAssertResult));
+                types.Add(typeof(HostedServiceRoleInstanceHealthAssertResult).Name, typeof(HostedServiceRoleInstanceHealthAssertResult));
+                types.Add(typeof(GenericActionResult).Name, typeof(GenericActionResult));
+                resolveTypes = types;
             }
 
             return resolveTypes[assemblyQualifiedName];

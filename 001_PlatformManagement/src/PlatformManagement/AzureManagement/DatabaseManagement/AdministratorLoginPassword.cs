@@ -27,7 +27,8 @@ namespace PlatformManagement.AzureManagement.DatabaseManagement
 
         public override string ToString()
         {
-            return string.Format("{0}{{Pasword={1}}}", GetType().FullName, Password);
+            // The password itself is never written out.
+            return string.Format("{0}{{Pasword={1}}}", GetType().FullName, "********");
         }
 
         #region IXmlSerializable Members

@@ -362,8 +362,13 @@ namespace PlatformManagement.AzureManagement.Storage
                                      select e;
 
                 // The stored entity is loaded first and then overwritten in place, because the
-                // context can only update an object it is tracking.
+                // context can only update an object it is tracking. A missing entity gives false
+                // with no request sent.
                 var dbEntity = getUpdateQuery.FirstOrDefault();
+                if (dbEntity == null)
+                {
+                    return false;
+                }
 
                 var objType = obj.GetType();
                 var properties = objType.GetProperties();
@@ -411,6 +416,11 @@ namespace PlatformManagement.AzureManagement.Storage
                                      select e;
 
                 var dbEntity = getUpdateQuery.FirstOrDefault();
+                // A missing entity cannot be updated, so false is returned with no request sent.
+                if (dbEntity == null)
+                {
+                    return false;
+                }
 
                 var objType = obj.GetType();
                 var properties = objType.GetProperties();
