@@ -14,6 +14,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Configuration;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 
@@ -105,6 +106,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
         [ActionName("AddAzureSubscription")]
         public async Task<JsonResult> AddAzureSubscription(AzureSubscription subscription)
         {
+            ValidateInput(subscription);
             var res = await ClientFactory.SelbeLixClient.AddAzureSubscriptionsAsync(subscription);
             return JsonDataSet(res);
         }
@@ -296,13 +298,14 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
         public async Task<JsonResult> ApplyDefaultAdminSettings()
         {
             ResourceProvider rp;
-            // The default endpoint is this machine's name on port 31001 over plain HTTP, with
-            // fixed credentials. The same values are written to both the provider and the SelbeLix
-            // service.
+            // The default endpoint is this machine's name on port 31001 over plain HTTP, with the
+            // credentials of the portal's settings SelbeLixDefaultUsername and
+            // SelbeLixDefaultPassword. The same values are written to both the provider and the
+            // SelbeLix service.
             EndpointModel setting = new EndpointModel(){
               EndpointAddress = "http://" + System.Environment.MachineName +":31001",
-              Username = "selbelixadminuser",
-              Password = "<default-admin-password>",
+              Username = WebConfigurationManager.AppSettings["SelbeLixDefaultUsername"],
+              Password = WebConfigurationManager.AppSettings["SelbeLixDefaultPassword"],
             };
 
             try{
