@@ -91,6 +91,16 @@ namespace SelbeLix.Tests
             // The certificate was kept through the update: a reboot can still be sent with it.
             client.RebootRoleInstance(new RoleInstanceInputDetails { SubscriptionId = A, ServiceName = "contoso-web", DeploymentName = "contoso-web-prod", RoleInstanceName = "WebRole_IN_0" }).Wait();
             Assert.Contains(client.GetAuditLogs().Result, l => l.Contains("\"RebootRoleInstance\",\"Success\",\"" + A));
+
+            // An unreadable data file is kept aside, not deleted.
+            fixture.StopApi();
+            var unreadable = new byte[] { 1, 2, 3 };
+            File.WriteAllBytes(fixture.DataStorePath, unreadable);
+            fixture.StartApi();
+            Assert.Empty(client.GetAzureSubscriptionsAsync().Result);
+            string kept = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(fixture.DataStorePath), "FileDataStore.xml.*.unreadable").Single();
+            Assert.Equal(unreadable, File.ReadAllBytes(kept));
+            File.Delete(kept);
         }
 
         [Fact]
@@ -140,12 +150,16 @@ namespace SelbeLix.Tests
             Assert.True((int)stored["rebootCount"] >= 1 && (int)stored["reimageCount"] >= 1);
 
             Refused(() => client.ReImageRoleInstance(new RoleInstanceInputDetails { SubscriptionId = B, ServiceName = "fabrikam-api", DeploymentName = "fabrikam-api-prod", RoleInstanceName = "ApiRole_IN_0" }));
+            var missing = new RoleInstanceInputDetails { SubscriptionId = A, ServiceName = "contoso-web", DeploymentName = "contoso-web-prod", RoleInstanceName = "WebRole_IN_9" };
+            Refused(() => client.RebootRoleInstance(missing));
+            Refused(() => client.ReImageRoleInstance(missing));
             var log = client.GetAuditLogs().Result.ToList();
             Assert.Contains(log, l => l.EndsWith("\"selbelixadminuser\",\"ReImageRoleInstance\",\"Success\",\"" + A + ":contoso-web:WebRole_IN_1\""));
             Assert.Contains(log, l => l.EndsWith("\"ReImageRoleInstance\",\"Failure\",\"" + B + ":fabrikam-api:ApiRole_IN_0 Error: Management operations not allowed\""));
+            Assert.Contains(log, l => l.Contains("\"RebootRoleInstance\",\"Failure\",\"" + A + ":contoso-web:WebRole_IN_9 Error: "));
 
             Dashboard();
-            Assert.Equal("full address:s:contoso-web.cloudapp.net" + Environment.NewLine + "LoadBalanceInfo:s:Cookie: mstshash=WebRole_IN_1#WebRole_IN_1", client.DownloadRDP(instance).Result);
+            Assert.Equal("full address:s:contoso-web.cloudapp.net" + Environment.NewLine + "LoadBalanceInfo:s:Cookie: mstshash=WebRole#WebRole_IN_1", client.DownloadRDP(instance).Result);
         }
 
         [Fact]

@@ -41,9 +41,9 @@ namespace SelbeLix.Api
             }
 
             authHeader = authHeader.Split(new[] { ' ' })[1];
-            // The decoded text splits on every colon, so a password containing ':' keeps only the
-            // text before its first colon; with no colon at all, credentials[1] throws.
-            var credentials = Encoding.ASCII.GetString(Convert.FromBase64String(authHeader)).Split(':');
+            // The decoded text splits at its first colon only, so a password may contain ':'; with
+            // no colon at all, credentials[1] throws.
+            var credentials = Encoding.ASCII.GetString(Convert.FromBase64String(authHeader)).Split(new[] { ':' }, 2);
             if (credentials == null)
             {
                 throw new UnauthorizedAccessException(@"Access Denied :: No credentials found");

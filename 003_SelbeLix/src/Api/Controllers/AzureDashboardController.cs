@@ -142,8 +142,7 @@ namespace SelbeLix.Api.Controllers
             // audited before the exception.
             if (azureSubscription != null && azureSubscription.IsAllowManagement)
             {
-                // A failed reboot is audited but not rethrown, so the caller sees success either
-                // way.
+                // A failed reboot is audited and rethrown, so the caller sees the failure.
                 try
                 {
                     var mgmtHelper = AzureManagementHelper.GetInstance(new X509Certificate2(Convert.FromBase64String(azureSubscription.CertBase64)));
@@ -158,7 +157,7 @@ namespace SelbeLix.Api.Controllers
                     FileDataStore.WriteFailureAuditLog("RebootRoleInstance", rdpDetails.SubscriptionId + ":" +
                                                                             rdpDetails.ServiceName + ":" +
                                                                             rdpDetails.RoleInstanceName + " Error: " +ex.Message);
-
+                    throw;
                 }
             }
             else
@@ -174,8 +173,7 @@ namespace SelbeLix.Api.Controllers
             AzureSubscription azureSubscription = Store().GetAzureSubscriptions().FirstOrDefault(s => s.SubscriptionId == rdpDetails.SubscriptionId);
             if (azureSubscription != null && azureSubscription.IsAllowManagement)
             {
-                // As with reboot, failures are only written to the audit log, not returned to the
-                // caller.
+                // As with reboot, failures are written to the audit log and rethrown to the caller.
                 try
                 {
                     var mgmtHelper = AzureManagementHelper.GetInstance(new X509Certificate2(Convert.FromBase64String(azureSubscription.CertBase64)));                    
@@ -190,6 +188,7 @@ namespace SelbeLix.Api.Controllers
                     FileDataStore.WriteFailureAuditLog("ReImageRoleInstance", rdpDetails.SubscriptionId + ":" +
                                                      rdpDetails.ServiceName + ":" +
                                                      rdpDetails.RoleInstanceName + " Error: " + ex.Message);
+                    throw;
                 }
             }
             else
@@ -211,17 +210,19 @@ namespace SelbeLix.Api.Controllers
         /// <summary>
         /// Produces a two-line RDP file; the LoadBalanceInfo cookie routes the connection to the
         /// named instance behind the service's public host. For host h.cloudapp.net and instance
-        /// Web_IN_0 the lines are "full address:s:h.cloudapp.net" and "LoadBalanceInfo:s:Cookie:
-        /// mstshash=Web_IN_0#Web_IN_0".
+        /// Web_IN_0 of role Web the lines are "full address:s:h.cloudapp.net" and
+        /// "LoadBalanceInfo:s:Cookie: mstshash=Web#Web_IN_0". The role name is read from the
+        /// cached snapshot.
         /// </summary>
         public string CreateRdp(string publicHost, string hostedServiceName, string roleInstanceName)
         {
             string syncName = hostedServiceName;
+            string roleName = _dashboardInfo.RoleInstances.First(r => r.HostedServiceName == hostedServiceName && r.Name == roleInstanceName).RoleName;
             using (StringWriter sw = new StringWriter())
             {
                 sw.WriteLine("full address:s:{0}", publicHost);
                 // Write rather than WriteLine, so the file has no trailing newline.
-                sw.Write("LoadBalanceInfo:s:Cookie: mstshash={0}#{1}", roleInstanceName, roleInstanceName);
+                sw.Write("LoadBalanceInfo:s:Cookie: mstshash={0}#{1}", roleName, roleInstanceName);
                 sw.Flush();
 
                 return sw.ToString();
@@ -417,6 +418,7 @@ namespace SelbeLix.Api.Controllers
                     HostedServiceInfo addedHs = new HostedServiceInfo()
                     {
                         SubscriptionId = s.SubscriptionId,
+                        SubscriptionName = s.FriendlyName,
                         Name = hs.ServiceName,
                         LastUpdated = DateTime.Now
                     };

@@ -15,7 +15,8 @@ namespace SelbeLix.Api.Controllers
 {
     /// <summary>
     /// Keeps one entry per subscription and service name across all requests. Per-account refresh
-    /// times sit in _lastUpdated, so each account is fetched at most every 30 seconds.
+    /// times sit in _lastUpdated, so each account is fetched at most every 30 seconds. One static
+    /// lock guards both across requests.
     /// </summary>
     public class HostedServicesController : ApiController
     {
@@ -27,19 +28,19 @@ namespace SelbeLix.Api.Controllers
             hostedServices = new List<HostedServiceInfo>();
         }
 
-        bool isUpdateInProgress = false;
-        object updateLock = new object();
+        static bool isUpdateInProgress = false;
+        static object updateLock = new object();
 
         [HttpGet]
         public List<HostedServiceInfo> GetHostedServices()
         {
-            // If an update is running, the cached list is returned as it stands instead of
-            // waiting.
+            // If an update is running, a copy of the cached list is returned as it stands instead
+            // of waiting.
             lock (updateLock)
             {
                 if (isUpdateInProgress)
                 {
-                    return hostedServices;
+                    return hostedServices.ToList();
                 }
             }
             lock (updateLock)
@@ -60,6 +61,7 @@ namespace SelbeLix.Api.Controllers
                             try
                             {
                                 var channel = GetChannel(s);
+                                using ((IClientChannel)channel)
                                 using (new OperationContextScope((IClientChannel)channel))
                                 {
                                     List<HostedService> listHostedServices = channel.ListHostedServices(s.SubscriptionId);
@@ -133,9 +135,10 @@ namespace SelbeLix.Api.Controllers
                 {
                     isUpdateInProgress = false;
                 }
+                // Returns a copy, so serializing the response does not race with requests that
+                // update the shared list.
+                return hostedServices.ToList();
             }
-            // Returns the shared list itself, not a copy.
-            return hostedServices;
         }
 
         /// <summary>

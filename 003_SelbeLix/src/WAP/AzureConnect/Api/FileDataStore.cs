@@ -84,9 +84,9 @@ namespace SelbeLix.WAP.AzureConnect.Api
                     }
                     catch(Exception)
                     {
-                        // Any read, decrypt or deserialize failure removes the file, so the next
-                        // save starts from whatever is in the cache.
-                        File.Delete(filePath);
+                        // Any read, decrypt or deserialize failure moves the file aside, kept under
+                        // a dated name, so the next save starts from whatever is in the cache.
+                        File.Move(filePath, filePath + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".unreadable");
                     }
                 }
             }
@@ -178,9 +178,8 @@ namespace SelbeLix.WAP.AzureConnect.Api
         {
             lock (_cacheLock)
             {
-                // Returns the live list, so the lock covers only the read of the reference, not
-                // later enumeration or changes by the caller.
-                return this._cache;
+                // Returns a copy, so callers can enumerate it while other requests change the cache.
+                return this._cache.ToList();
             }
         }
 
