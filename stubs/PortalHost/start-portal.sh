@@ -6,7 +6,7 @@ root="$(cd "$(dirname "$0")/../.." && pwd)"
 site="$root/stubs/PortalHost/site"
 run="${SELBELIX_PORTAL_RUN:-$root/.run/portal}"
 mkdir -p "$run/home" "$run/tmp"
-dotnet build "$root/002_SelbeLixWAPAzureConnectAdminExte/SelbeLix.WAP.AzureConnect.AdminExtension.csproj" -o "$site/bin" >"$run/build.log"
+dotnet build "$root/SelbeLix.WAP.AzureConnect.AdminExtension/SelbeLix.WAP.AzureConnect.AdminExtension.csproj" -o "$site/bin" >"$run/build.log"
 [ -f "$run/portal.key" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/portal.key" -out "$run/portal.crt" -subj /CN=127.0.0.1 -days 365 2>/dev/null
 
 python3 "$root/stubs/AdminApi/admin_api.py" 31005 >"$run/admin-api.log" 2>&1 &

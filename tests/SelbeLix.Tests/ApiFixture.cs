@@ -11,7 +11,7 @@ using Xunit;
 namespace SelbeLix.Tests
 {
     /// <summary>
-    /// Serves the API the README's way (003_SelbeLix/start-api.sh) on a copy of the model, with an
+    /// Serves the API the README's way (SelbeLix/start-api.sh) on a copy of the model, with an
     /// empty data store, and the admin portal stand-in with the extension (start-portal.sh).
     /// </summary>
     public class ApiFixture : ManagementFixture
@@ -22,7 +22,7 @@ namespace SelbeLix.Tests
 
         public string DataStorePath
         {
-            get { return Path.Combine(Root, "003_SelbeLix", "site", "bin", "app_data", "FileDataStore.xml"); }
+            get { return Path.Combine(Root, "SelbeLix", "site", "bin", "app_data", "FileDataStore.xml"); }
         }
 
         protected override void StartServices()
@@ -55,7 +55,7 @@ namespace SelbeLix.Tests
 
         public void StartApi()
         {
-            var start = Start("env", "SELBELIX_RUN=" + Work + " bash " + Path.Combine(Root, "003_SelbeLix", "start-api.sh") + " " + ModelPath);
+            var start = Start("env", "SELBELIX_RUN=" + Work + " bash " + Path.Combine(Root, "SelbeLix", "start-api.sh") + " " + ModelPath);
             start.WaitForExit();
             Assert.Equal(0, start.ExitCode);
         }

@@ -1,13 +1,13 @@
 #!/usr/bin/env bash
 # Builds the API if needed, starts the management stand-in on a model file (port 31002) and serves
 # the API on http://127.0.0.1:31001 with nginx + fastcgi-mono-server4.
-#   003_SelbeLix/start-api.sh [MODEL.json]    (default: a copy of examples/model.json)
+#   SelbeLix/start-api.sh [MODEL.json]    (default: a copy of examples/model.json)
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
-site="$root/003_SelbeLix/site"
+site="$root/SelbeLix/site"
 run="${SELBELIX_RUN:-$root/.run/api}"
 mkdir -p "$run/home" "$run/tmp" "$site/bin/app_data"
-dotnet build "$root/003_SelbeLix/SelbeLix.csproj" -o "$site/bin" >"$run/build.log"
+dotnet build "$root/SelbeLix/SelbeLix.csproj" -o "$site/bin" >"$run/build.log"
 model="${1:-}"
 if [ -z "$model" ]; then model="$run/model.json"; cp "$root/examples/model.json" "$model"; fi
 
