@@ -159,11 +159,11 @@ namespace SelbeLix.ApiClient
             return await response.Content.ReadAsAsync<List<AzureSubscription>>();
         }
 
-        public async Task ImportAzureSubscriptionsAsync(List<AzureSubscription> pubData)
+        public async Task ImportAzureSubscriptionsAsync(List<AzureSubscription> azureSubscriptions)
         {
             var requestUrl = CreateRequestUri(ImportAzureSubscriptions);
 
-            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), pubData);
+            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), azureSubscriptions);
 
             response.EnsureSuccessStatusCode();
         }
@@ -287,20 +287,20 @@ namespace SelbeLix.ApiClient
             return await response.Content.ReadAsAsync<string>(); 
         }
 
-        public async Task RebootRoleInstance(RoleInstanceInputDetails rdpDetails)
+        public async Task RebootRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
             var requestUrl = CreateRequestUri(string.Format(CultureInfo.InvariantCulture, AzureDashboardRebootRoleInstance));
 
-            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), rdpDetails);
+            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), roleInstanceDetails);
 
             response.EnsureSuccessStatusCode();
         }
 
-        public async Task ReImageRoleInstance(RoleInstanceInputDetails rdpDetails)
+        public async Task ReImageRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
             var requestUrl = CreateRequestUri(string.Format(CultureInfo.InvariantCulture, AzureDashboardReImageRoleInstance));
 
-            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), rdpDetails);
+            var response = await httpClient.PostAsJsonAsync(requestUrl.ToString(), roleInstanceDetails);
 
             response.EnsureSuccessStatusCode();
         }
@@ -436,18 +436,18 @@ namespace SelbeLix.ApiClient
             return await GetAsync<List<FileShare>>(requestUrl);
         }
 
-        public async Task CreateFileShareAsync(string subscriptionId, FileShare fileShareNameToCreate)
+        public async Task CreateFileShareAsync(string subscriptionId, FileShare fileShare)
         {
             var requestUrl = CreateRequestUri(CreateUri(subscriptionId));
             // This uses the private helper, so the file share is sent as XML.
-            await this.PostAsync(requestUrl, fileShareNameToCreate);
+            await this.PostAsync(requestUrl, fileShare);
         }
 
-        public async Task UpdateFileShareAsync(string subscriptionId, FileShare fileShareNameToUpdate)
+        public async Task UpdateFileShareAsync(string subscriptionId, FileShare fileShare)
         {
             var requestUrl = CreateRequestUri(CreateUri(subscriptionId));
             // This uses the private helper, so the file share is sent as JSON through PUT.
-            await this.PutAsync(requestUrl, fileShareNameToUpdate);
+            await this.PutAsync(requestUrl, fileShare);
         }
         #endregion
         #endregion
@@ -505,12 +505,12 @@ namespace SelbeLix.ApiClient
         private Uri CreateRequestUri(string relativePath, string queryString = "")
         {
             var path = new Uri(this.BaseEndpoint, relativePath);
-            var uriBulder = new UriBuilder(path);
+            var uriBuilder = new UriBuilder(path);
             // Assigning the query replaces any query carried by BaseEndpoint. With the default
             // empty string, the resulting URI has no query at all.
-            uriBulder.Query = queryString;
+            uriBuilder.Query = queryString;
 
-            return uriBulder.Uri;
+            return uriBuilder.Uri;
         }
 
         #endregion

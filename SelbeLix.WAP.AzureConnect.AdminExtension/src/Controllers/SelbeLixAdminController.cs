@@ -209,15 +209,15 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
         }
         [HttpPost]
         [ActionName("RebootRoleInstance")]
-        public async Task RebootRoleInstnace(RoleInstanceInputDetails rdpDetails)
+        public async Task RebootRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
-            await ClientFactory.SelbeLixClient.RebootRoleInstance(rdpDetails);
+            await ClientFactory.SelbeLixClient.RebootRoleInstance(roleInstanceDetails);
         }
         [HttpPost]
         [ActionName("ReImageRoleInstance")]
-        public async Task ReImageRoleInstnace(RoleInstanceInputDetails rdpDetails)
+        public async Task ReImageRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
-            await ClientFactory.SelbeLixClient.ReImageRoleInstance(rdpDetails);
+            await ClientFactory.SelbeLixClient.ReImageRoleInstance(roleInstanceDetails);
         }
         [HttpPost]
         [ActionName("DashboardAuditLogs")]
@@ -502,8 +502,8 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                 var lstFileServers = await ClientFactory.SelbeLixClient.GetFileServerListAsync();
                 // Each raw file server is wrapped in FileServerModel before serialization; the
                 // fallback below returns an empty FileServerList.
-                var transfomedFileServer = lstFileServers.Select(d => new FileServerModel(d)).ToList();
-                return JsonDataSet(transfomedFileServer); 
+                var transformedFileServers = lstFileServers.Select(d => new FileServerModel(d)).ToList();
+                return JsonDataSet(transformedFileServers); 
             }
             catch (HttpRequestException rhex)
             {
@@ -522,8 +522,8 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                 var lstProducts = await ClientFactory.SelbeLixClient.GetProductListAsync();
                 // Products are projected into ProductModel; a transport failure returns an empty
                 // ProductList instead.
-                var transfomedItems = lstProducts.Select(d => new ProductModel(d)).ToList();
-                return JsonDataSet(transfomedItems); 
+                var transformedProducts = lstProducts.Select(d => new ProductModel(d)).ToList();
+                return JsonDataSet(transformedProducts); 
             }
             catch (HttpRequestException rhex)
             {
@@ -560,21 +560,21 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
         /// Checks that an added or edited subscription has a name, ID and certificate before it is
         /// sent.
         /// </summary>
-        private void ValidateInput(AzureSubscription newSettings)
+        private void ValidateInput(AzureSubscription subscription)
         {
-            if (newSettings == null)
+            if (subscription == null)
             {
-                throw new ArgumentNullException("newSettings");
+                throw new ArgumentNullException("subscription");
             }
-            if (string.IsNullOrEmpty(newSettings.FriendlyName))
+            if (string.IsNullOrEmpty(subscription.FriendlyName))
             {
                 throw new ArgumentNullException("FriendlyName");
             }
-            if (string.IsNullOrEmpty(newSettings.SubscriptionId))
+            if (string.IsNullOrEmpty(subscription.SubscriptionId))
             {
                 throw new ArgumentNullException("SubscriptionId");
             }
-            if (string.IsNullOrEmpty(newSettings.CertBase64))
+            if (string.IsNullOrEmpty(subscription.CertBase64))
             {
                 throw new ArgumentNullException("Certificate");
             }

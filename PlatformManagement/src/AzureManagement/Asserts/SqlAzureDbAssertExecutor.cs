@@ -78,13 +78,13 @@ namespace AzureManagement.Asserts
                 CheckFreeSpace(sqlCnxn, out maxMB, out freeMB);
                 // When maxMB is 0 the double division gives Infinity or NaN instead of throwing.
                 // NaN compares false, so that case fails the threshold.
-                var freeSpacePercenct = (double)freeMB / (double)maxMB * 100;
+                var freeSpacePercent = (double)freeMB / (double)maxMB * 100;
                 result.FreeSpaceMB = freeMB;
-                result.FreeSpacePercent = freeSpacePercenct;
+                result.FreeSpacePercent = freeSpacePercent;
                 result.MaxSizeMB = maxMB;
-                result.IsFreeSpaceSuccess = freeSpacePercenct >= assert.MinFreeSpaceThresholdPercent;
+                result.IsFreeSpaceSuccess = freeSpacePercent >= assert.MinFreeSpaceThresholdPercent;
                 result.Message += string.Format(" Expected Free Size Percent: {0}, Actual Free Size Percent: {1:0.00} ({2} MB Free out of {3} MB)",
-                    assert.MinFreeSpaceThresholdPercent, freeSpacePercenct, freeMB, maxMB);
+                    assert.MinFreeSpaceThresholdPercent, freeSpacePercent, freeMB, maxMB);
             }
             catch (Exception ex)
             {

@@ -73,22 +73,22 @@ namespace PlatformManagement.AzureManagement
         /// </summary>
         private void SetStatus()
         {
-            int countInWarning = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Healthy || r.StatusHint == EntityStatusHint.Warning_Busy);
-            int countInBusy = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Warning_Initializing || r.StatusHint == EntityStatusHint.Warning_Stopping);
+            int countHealthy = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Healthy || r.StatusHint == EntityStatusHint.Warning_Busy);
+            int countInWarning = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Warning_Initializing || r.StatusHint == EntityStatusHint.Warning_Stopping);
             int countInError = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Error_Cycling || r.StatusHint == EntityStatusHint.Error_Stopped || r.StatusHint == EntityStatusHint.Error_Unresponsive);
-            int countInOk = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Unknown);
+            int countUnknown = RoleInstances.Count(r => r.StatusHint == EntityStatusHint.Unknown);
 
-            if (countInError > countInWarning && countInError > countInBusy && countInError > countInOk)
+            if (countInError > countHealthy && countInError > countInWarning && countInError > countUnknown)
             {
                 Status = "Error";
                 StatusHint = EntityStatusHint.Error_Cycling;
             }
-            else if (countInBusy > countInWarning && countInBusy > countInError && countInBusy > countInOk)
+            else if (countInWarning > countHealthy && countInWarning > countInError && countInWarning > countUnknown)
             {
                 Status = "Warning";
                 StatusHint = EntityStatusHint.Warning_Cycling;
             }
-            else if (countInOk >= countInWarning && countInOk >= countInBusy && countInOk >= countInError)
+            else if (countUnknown >= countHealthy && countUnknown >= countInWarning && countUnknown >= countInError)
             {
                 Status = "Unknown";
                 StatusHint = EntityStatusHint.Unknown;

@@ -103,7 +103,7 @@ namespace SelbeLix.Api
             return Channel.DownloadRDPFile(subscriptionId, serviceName, deploymentName, roleInstanceName);
         }
 
-        public bool IsOpereationSuccess(Operation operationResult, out string message)
+        public bool IsOperationSuccess(Operation operationResult, out string message)
         {
             message = string.Empty;
             // A null operation counts as failure. Every status other than "Failed", including

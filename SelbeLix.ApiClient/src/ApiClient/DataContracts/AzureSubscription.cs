@@ -43,13 +43,13 @@ namespace SelbeLix.ApiClient.DataContracts
         }
 
         /// <summary>
-        /// Copies every member but CertBase64, and x must not be null.
+        /// Copies every member but CertBase64, and azureSubscription must not be null.
         /// </summary>
-        public AzureSubscriptionOut(AzureSubscription x)
+        public AzureSubscriptionOut(AzureSubscription azureSubscription)
         {
-            this.FriendlyName = x.FriendlyName;
-            this.SubscriptionId = x.SubscriptionId;
-            this.IsAllowManagement = x.IsAllowManagement;
+            this.FriendlyName = azureSubscription.FriendlyName;
+            this.SubscriptionId = azureSubscription.SubscriptionId;
+            this.IsAllowManagement = azureSubscription.IsAllowManagement;
         }
     }
 }

@@ -135,9 +135,9 @@ namespace SelbeLix.Api.Controllers
         }
 
         [HttpPost]
-        public void RebootRoleInstance(RoleInstanceInputDetails rdpDetails)
+        public void RebootRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
-            AzureSubscription azureSubscription = Store().GetAzureSubscriptions().FirstOrDefault(s=>s.SubscriptionId == rdpDetails.SubscriptionId);
+            AzureSubscription azureSubscription = Store().GetAzureSubscriptions().FirstOrDefault(s=>s.SubscriptionId == roleInstanceDetails.SubscriptionId);
             // Both unknown subscriptions and those without IsAllowManagement are refused and
             // audited before the exception.
             if (azureSubscription != null && azureSubscription.IsAllowManagement)
@@ -146,54 +146,54 @@ namespace SelbeLix.Api.Controllers
                 try
                 {
                     var mgmtHelper = AzureManagementHelper.GetInstance(new X509Certificate2(Convert.FromBase64String(azureSubscription.CertBase64)));
-                    mgmtHelper.Channel.RebootDeploymentRoleInstance(rdpDetails.SubscriptionId, rdpDetails.ServiceName,
-                        rdpDetails.DeploymentName, rdpDetails.RoleInstanceName);
-                    FileDataStore.WriteSuccessAuditLog("RebootRoleInstance", rdpDetails.SubscriptionId + ":" +
-                                                                             rdpDetails.ServiceName + ":" +
-                                                                             rdpDetails.RoleInstanceName);
+                    mgmtHelper.Channel.RebootDeploymentRoleInstance(roleInstanceDetails.SubscriptionId, roleInstanceDetails.ServiceName,
+                        roleInstanceDetails.DeploymentName, roleInstanceDetails.RoleInstanceName);
+                    FileDataStore.WriteSuccessAuditLog("RebootRoleInstance", roleInstanceDetails.SubscriptionId + ":" +
+                                                                             roleInstanceDetails.ServiceName + ":" +
+                                                                             roleInstanceDetails.RoleInstanceName);
                 }
                 catch (Exception ex)
                 {
-                    FileDataStore.WriteFailureAuditLog("RebootRoleInstance", rdpDetails.SubscriptionId + ":" +
-                                                                            rdpDetails.ServiceName + ":" +
-                                                                            rdpDetails.RoleInstanceName + " Error: " +ex.Message);
+                    FileDataStore.WriteFailureAuditLog("RebootRoleInstance", roleInstanceDetails.SubscriptionId + ":" +
+                                                                            roleInstanceDetails.ServiceName + ":" +
+                                                                            roleInstanceDetails.RoleInstanceName + " Error: " +ex.Message);
                     throw;
                 }
             }
             else
             {
-                FileDataStore.WriteFailureAuditLog("RebootRoleInstance", rdpDetails.SubscriptionId + ":" + rdpDetails.ServiceName + ":" + rdpDetails.RoleInstanceName + " Error: Management operations not allowed");
+                FileDataStore.WriteFailureAuditLog("RebootRoleInstance", roleInstanceDetails.SubscriptionId + ":" + roleInstanceDetails.ServiceName + ":" + roleInstanceDetails.RoleInstanceName + " Error: Management operations not allowed");
                 throw new HttpException("Management operations not allowed");
             }
         }
 
         [HttpPost]
-        public void ReImageRoleInstance(RoleInstanceInputDetails rdpDetails)
+        public void ReImageRoleInstance(RoleInstanceInputDetails roleInstanceDetails)
         {
-            AzureSubscription azureSubscription = Store().GetAzureSubscriptions().FirstOrDefault(s => s.SubscriptionId == rdpDetails.SubscriptionId);
+            AzureSubscription azureSubscription = Store().GetAzureSubscriptions().FirstOrDefault(s => s.SubscriptionId == roleInstanceDetails.SubscriptionId);
             if (azureSubscription != null && azureSubscription.IsAllowManagement)
             {
                 // As with reboot, failures are written to the audit log and rethrown to the caller.
                 try
                 {
                     var mgmtHelper = AzureManagementHelper.GetInstance(new X509Certificate2(Convert.FromBase64String(azureSubscription.CertBase64)));                    
-                    mgmtHelper.Channel.ReimageDeploymentRoleInstance(rdpDetails.SubscriptionId, rdpDetails.ServiceName,
-                        rdpDetails.DeploymentName, rdpDetails.RoleInstanceName);
-                    FileDataStore.WriteSuccessAuditLog("ReImageRoleInstance", rdpDetails.SubscriptionId + ":" +
-                                                                              rdpDetails.ServiceName + ":" +
-                                                                              rdpDetails.RoleInstanceName);
+                    mgmtHelper.Channel.ReimageDeploymentRoleInstance(roleInstanceDetails.SubscriptionId, roleInstanceDetails.ServiceName,
+                        roleInstanceDetails.DeploymentName, roleInstanceDetails.RoleInstanceName);
+                    FileDataStore.WriteSuccessAuditLog("ReImageRoleInstance", roleInstanceDetails.SubscriptionId + ":" +
+                                                                              roleInstanceDetails.ServiceName + ":" +
+                                                                              roleInstanceDetails.RoleInstanceName);
                 }
                 catch (Exception ex)
                 {
-                    FileDataStore.WriteFailureAuditLog("ReImageRoleInstance", rdpDetails.SubscriptionId + ":" +
-                                                     rdpDetails.ServiceName + ":" +
-                                                     rdpDetails.RoleInstanceName + " Error: " + ex.Message);
+                    FileDataStore.WriteFailureAuditLog("ReImageRoleInstance", roleInstanceDetails.SubscriptionId + ":" +
+                                                     roleInstanceDetails.ServiceName + ":" +
+                                                     roleInstanceDetails.RoleInstanceName + " Error: " + ex.Message);
                     throw;
                 }
             }
             else
             {
-                FileDataStore.WriteFailureAuditLog("ReImageRoleInstance", rdpDetails.SubscriptionId + ":" + rdpDetails.ServiceName + ":" + rdpDetails.RoleInstanceName + " Error: Management operations not allowed");
+                FileDataStore.WriteFailureAuditLog("ReImageRoleInstance", roleInstanceDetails.SubscriptionId + ":" + roleInstanceDetails.ServiceName + ":" + roleInstanceDetails.RoleInstanceName + " Error: Management operations not allowed");
                 throw new HttpException("Management operations not allowed");
             }
         }

@@ -69,10 +69,10 @@ namespace SelbeLix.Api.Controllers
                                     {
                                         var addedHs = new HostedServiceInfo { SubscriptionId = s.SubscriptionId, Name = hs.ServiceName };
                                         // Fetched per service to read its deployments.
-                                        HostedService hsx = channel.GetHostedServiceWithDetails(s.SubscriptionId,
+                                        HostedService serviceDetails = channel.GetHostedServiceWithDetails(s.SubscriptionId,
                                                                                                 addedHs.Name, true);
 
-                                        foreach (Deployment dep in hsx.Deployments)
+                                        foreach (Deployment dep in serviceDetails.Deployments)
                                         {
                                             // Only the exact, case-sensitive "Production" slot
                                             // counts as production. Every other slot is counted as

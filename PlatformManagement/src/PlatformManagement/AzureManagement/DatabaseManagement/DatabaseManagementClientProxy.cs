@@ -26,8 +26,8 @@ namespace PlatformManagement.AzureManagement.DatabaseManagement
         /// The certificate is resolved by GetCertificate and may be null, in which case the channel
         /// is opened without a client certificate.
         /// </summary>
-        public DatabaseManagementClientProxy(string certThunbPrint, string pfxPath, string pfxPassword)
-            : this(GetCertificate(certThunbPrint, pfxPath, pfxPassword))
+        public DatabaseManagementClientProxy(string certThumbprint, string pfxPath, string pfxPassword)
+            : this(GetCertificate(certThumbprint, pfxPath, pfxPassword))
         {
         }
 

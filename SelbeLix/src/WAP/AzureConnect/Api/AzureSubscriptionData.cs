@@ -29,8 +29,8 @@ namespace SelbeLix.WAP.AzureConnect.Api
 
         public override bool Equals(object obj)
         {
-            var systemSetting = obj as AzureSubscriptionData;
-            if (systemSetting == null)
+            var other = obj as AzureSubscriptionData;
+            if (other == null)
             {
                 return false;
             }
@@ -38,7 +38,7 @@ namespace SelbeLix.WAP.AzureConnect.Api
             {
                 // Equality uses only SubscriptionGuid, compared case-sensitively, so records
                 // differing in other fields still match, and two null Guids count as equal.
-                return (SubscriptionGuid == systemSetting.SubscriptionGuid);
+                return (SubscriptionGuid == other.SubscriptionGuid);
             }
         }
 

@@ -71,9 +71,9 @@ namespace SelbeLix.WAP.AzureConnect.Api
                         // Read the file
                         var encryptedData = File.ReadAllBytes(filePath);
                         // Unprotect (decrypt) bytes
-                        var pwMachineKey = DataProtector.UnprotectBytes(encryptedData, "FDS");
+                        var decryptedData = DataProtector.UnprotectBytes(encryptedData, "FDS");
 
-                        using (var fileStream = new MemoryStream(pwMachineKey))
+                        using (var fileStream = new MemoryStream(decryptedData))
                         {
                             var serializer = new DataContractSerializer(typeof(List<AzureSubscription>));
                             var data = serializer.ReadObject(fileStream) as List<AzureSubscription>;
