@@ -37,7 +37,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             {
                 return JsonDataSet(await ClientFactory.SelbeLixClient.GetAzureSubscriptionsAsync());
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 // A transport failure reaching the SelbeLix service yields an empty list instead
                 // of an error, so the grid shows no rows.
@@ -74,7 +74,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                     // caller cannot tell the two apart.
                     result = PublishData.Load(inputStream);
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                     throw new HttpException("Error Reading PublishSettings file data.");
                 }
@@ -149,7 +149,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             {
                 return JsonDataSet(await ClientFactory.SelbeLixClient.GetAzureDashboardSummaryAsync());
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 // An unreachable service yields an empty summary list so the dashboard still
                 // loads.
@@ -242,7 +242,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             {
                 return JsonDataSet(await ClientFactory.SelbeLixClient.GetAzureDashboardAsync());
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 // An unreachable service returns an empty dashboard object rather than failing the
                 // request.
@@ -259,7 +259,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                 var hostedServices = await ClientFactory.SelbeLixClient.GetHostedServicesListAsync();
                 return JsonDataSet(hostedServices.ToList()); 
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 // The fallback is an empty FileServerList even though the success path returns
                 // hosted services.
@@ -365,7 +365,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             }
             catch (ManagementClientException ex)
             {
-                throw new HttpException("Invalid endpoint or bad username/password " + ex.Message.ToString());
+                throw new HttpException("Invalid endpoint or bad username/password " + ex.Message);
             }
 
 
@@ -375,7 +375,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             var setResult = !(!string.IsNullOrEmpty(rp.Name) && !string.IsNullOrEmpty(rp.InstanceId)) ? ClientFactory.AdminManagementClient.CreateResourceProviderAsync(rp) : ClientFactory.AdminManagementClient.UpdateResourceProviderAsync(rp.Name, rp.InstanceId, rp);
             try
             {
-                var mewProvider = await setResult;
+                await setResult;
             }
             catch (ManagementClientException ex)
             {
@@ -463,7 +463,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             }
             catch (ManagementClientException ex)
             {
-                throw new HttpException("Invalid endpoint or bad username/password " + ex.Message.ToString());
+                throw new HttpException("Invalid endpoint or bad username/password " + ex.Message);
             }
 
 
@@ -472,7 +472,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
             var setResult = !(!string.IsNullOrEmpty(rp.Name) && !string.IsNullOrEmpty(rp.InstanceId)) ? ClientFactory.AdminManagementClient.CreateResourceProviderAsync(rp) : ClientFactory.AdminManagementClient.UpdateResourceProviderAsync(rp.Name, rp.InstanceId, rp);
             try
             {
-                var newProvider = await setResult;
+                await setResult;
             }
             catch (ManagementClientException ex)
             {
@@ -505,7 +505,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                 var transformedFileServers = lstFileServers.Select(d => new FileServerModel(d)).ToList();
                 return JsonDataSet(transformedFileServers); 
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 return JsonDataSet(new FileServerList(), includeContentTypeInResponse: true);
             }
@@ -525,7 +525,7 @@ namespace SelbeLix.WAP.AzureConnect.AdminExtension.Controllers
                 var transformedProducts = lstProducts.Select(d => new ProductModel(d)).ToList();
                 return JsonDataSet(transformedProducts); 
             }
-            catch (HttpRequestException rhex)
+            catch (HttpRequestException)
             {
                 return JsonDataSet(new ProductList(), includeContentTypeInResponse: true);
             }

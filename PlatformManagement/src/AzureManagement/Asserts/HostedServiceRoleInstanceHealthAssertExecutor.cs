@@ -67,7 +67,6 @@ namespace AzureManagement.Asserts
                 result.Message = string.Empty;
                 try
                 {
-                    DateTime startTime = DateTime.UtcNow;
                     var totalInstances = 0;
                     var unhealthyRoleInstancesCount = 0;
                     deployment = Channel.GetDeploymentBySlot(hostedServiceAssert.AzureHostedService.AzureSubscription.SubscriptionGuid,
@@ -84,7 +83,7 @@ namespace AzureManagement.Asserts
                             // Only the Ready, ReadyRole and Busy statuses count as healthy.
                             var healthyInstances = roleInstances.Count(r => r.InstanceStatus == "Ready" || r.InstanceStatus == "ReadyRole" || r.InstanceStatus == "Busy");
                             unhealthyRoleInstancesCount += (roleInstances.Count() - healthyInstances);
-                            var roleHealthyPercent = (double)healthyInstances / (double)roleInstances.Count() * 100;
+                            var roleHealthyPercent = (double)healthyInstances / roleInstances.Count() * 100;
                             result.Message += string.Format("Role: {0}, Percent Healthy: {1}, Total Instances: {2}, Expected Percent: {3}", role.RoleName,
                                 roleHealthyPercent, roleInstances.Count(), hostedServiceAssert.ExpectedHealthyInstancesPercentPerRole) + Environment.NewLine;
                             if (roleHealthyPercent < hostedServiceAssert.ExpectedHealthyInstancesPercentPerRole)
@@ -92,7 +91,6 @@ namespace AzureManagement.Asserts
                                 result.IsSuccess = false;
                             }
                         }
-                        var elapsedTime = DateTime.UtcNow - startTime;
                     }
                     else
                     {
@@ -100,7 +98,6 @@ namespace AzureManagement.Asserts
                         // retried.
                         result.Message = string.Format("No deployment found for: {0}, {1}", hostedServiceAssert.AzureHostedService.ServiceName, hostedServiceAssert.DeploymentSlot);
                         result.IsSuccess = false;
-                        var elapsedTime = DateTime.UtcNow - startTime;
                     }
                     result.TotalCount = totalInstances;
                     result.FailureCount = unhealthyRoleInstancesCount;

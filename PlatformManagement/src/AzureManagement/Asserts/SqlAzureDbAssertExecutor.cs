@@ -78,7 +78,7 @@ namespace AzureManagement.Asserts
                 CheckFreeSpace(sqlCnxn, out maxMB, out freeMB);
                 // When maxMB is 0 the double division gives Infinity or NaN instead of throwing.
                 // NaN compares false, so that case fails the threshold.
-                var freeSpacePercent = (double)freeMB / (double)maxMB * 100;
+                var freeSpacePercent = (double)freeMB / maxMB * 100;
                 result.FreeSpaceMB = freeMB;
                 result.FreeSpacePercent = freeSpacePercent;
                 result.MaxSizeMB = maxMB;

@@ -79,7 +79,6 @@ namespace SelbeLix.Api
             Retry(() =>
             {
                 using (var contentStream = Channel.DownloadRDPFile(subscriptionId, serviceName, deploymentName, roleInstanceName))
-                using (var reader = new BinaryReader(contentStream))
                 {
                     var bytes = new List<byte>();
 

@@ -216,7 +216,6 @@ namespace SelbeLix.Api.Controllers
         /// </summary>
         public string CreateRdp(string publicHost, string hostedServiceName, string roleInstanceName)
         {
-            string syncName = hostedServiceName;
             string roleName = _dashboardInfo.RoleInstances.First(r => r.HostedServiceName == hostedServiceName && r.Name == roleInstanceName).RoleName;
             using (StringWriter sw = new StringWriter())
             {
@@ -283,7 +282,7 @@ namespace SelbeLix.Api.Controllers
 
                                 UpdateStorages(currentDashboardInfo, s, c);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                             }
                             // Stamped even when the subscription failed, so this records the
@@ -366,7 +365,7 @@ namespace SelbeLix.Api.Controllers
 
                         var sqlDbInfo = new SqlDBInfo
                         {
-                            SizeMB = (double) (sqldb.SizeMB ?? 0),
+                            SizeMB = sqldb.SizeMB ?? 0,
                             Edition = sqldb.Edition,
                             LastUpdated = DateTime.Now,
                             MaxSizeGB = sqldb.MaxSizeGB,
@@ -465,7 +464,7 @@ namespace SelbeLix.Api.Controllers
                     dashboardInfo.TotalVirtualMachines += addedHs.TotalInstances;
                     dashboardInfo.RoleInstances.AddRange(addedHs.RoleInstances);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }            
@@ -525,8 +524,7 @@ namespace SelbeLix.Api.Controllers
         private static IServiceManagement GetChannel(AzureSubscription azureSub)
         {
             X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(azureSub.CertBase64));                        
-            var client = ServiceManagementHelper.CreateServiceManagementChannel("WindowsAzureEndPoint", cert);
-            return client;
+            return ServiceManagementHelper.CreateServiceManagementChannel("WindowsAzureEndPoint", cert);
         }
 
         private  static DatabaseManagementClientProxy GetDbChannel(AzureSubscription azureSub)

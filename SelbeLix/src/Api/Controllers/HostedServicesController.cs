@@ -172,12 +172,11 @@ namespace SelbeLix.Api.Controllers
         {
             // The stored certificate is Base64 text. Invalid text throws here and is swallowed by
             // the caller's catch.
-            System.Security.Cryptography.X509Certificates.X509Certificate2 cert =
+            X509Certificate2 cert =
                 new X509Certificate2(Convert.FromBase64String(azureSub.CertBase64));
-            var channel = ServiceManagementHelper.CreateServiceManagementChannel(
+            return ServiceManagementHelper.CreateServiceManagementChannel(
                 "WindowsAzureEndPoint",
                 cert);
-            return channel;
         }
 
         private FileDataStore Store()
