@@ -286,7 +286,7 @@ namespace SelbeLix.Azure
             // Takes the second dot-separated segment and looks it up by class name. For example,
             // "x.GenericActionResult" gives GenericActionResult. A name with fewer than two
             // segments throws, and so does an unregistered type.
-            string assemblyQualifiedName = entityName.Split(new char[]{'.'}, StringSplitOptions.RemoveEmptyEntries)[1];
+            string typeName = entityName.Split(new char[]{'.'}, StringSplitOptions.RemoveEmptyEntries)[1];
 
             // Built once and shared by all instances; only these four types resolve. The map is
             // filled before it is published, so a reader never sees it half built.
@@ -300,7 +300,7 @@ namespace SelbeLix.Azure
                 resolveTypes = types;
             }
 
-            return resolveTypes[assemblyQualifiedName];
+            return resolveTypes[typeName];
         }
     }
 }

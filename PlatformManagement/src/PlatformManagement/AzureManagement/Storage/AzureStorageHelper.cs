@@ -204,7 +204,6 @@ namespace PlatformManagement.AzureManagement.Storage
         public IQueryable<T> Get<T>(string tableName, string partitionKey, string rowKey) where T : TableServiceEntity
         {
             var context = this.Client.GetDataServiceContext();
-            var queryable = context.CreateQuery<T>(tableName);
 
             IQueryable<T> query = null;
 

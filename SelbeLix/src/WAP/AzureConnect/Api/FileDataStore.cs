@@ -73,10 +73,10 @@ namespace SelbeLix.WAP.AzureConnect.Api
                         // Unprotect (decrypt) bytes
                         var decryptedData = DataProtector.UnprotectBytes(encryptedData, "FDS");
 
-                        using (var fileStream = new MemoryStream(decryptedData))
+                        using (var memoryStream = new MemoryStream(decryptedData))
                         {
                             var serializer = new DataContractSerializer(typeof(List<AzureSubscription>));
-                            var data = serializer.ReadObject(fileStream) as List<AzureSubscription>;
+                            var data = serializer.ReadObject(memoryStream) as List<AzureSubscription>;
                             // A file holding a different root type makes the "as" cast yield null,
                             // which replaces the cache.
                             this._cache = data;
@@ -97,16 +97,16 @@ namespace SelbeLix.WAP.AzureConnect.Api
         /// </summary>
         public void SaveData()
         {
-            using (var fileStream = new MemoryStream())
+            using (var memoryStream = new MemoryStream())
             {
                 var serializer = new DataContractSerializer(typeof(List<AzureSubscription>));
-                serializer.WriteObject(fileStream, _cache);
-                fileStream.Flush();
-                fileStream.Position = 0;
+                serializer.WriteObject(memoryStream, _cache);
+                memoryStream.Flush();
+                memoryStream.Position = 0;
                 
                 // Protect (encrypt) bytes before writing to disk
                 File.WriteAllBytes(filePath, 
-                    DataProtector.ProtectBytes(fileStream.ToArray(), "FDS"));
+                    DataProtector.ProtectBytes(memoryStream.ToArray(), "FDS"));
             }
             // Runs after each write so the dashboard does not serve subscriptions from before the
             // change.
